@@ -20,7 +20,7 @@ namespace EasyWin
             public bool Recommended;
             public override string ToString()
             {
-                return WinSetup.EditionName(Image.EditionId) + (Recommended ? "   —   đề xuất" : "");
+                return EditionName(Image.EditionId) + (Recommended ? "   —   đề xuất" : "");
             }
         }
 

@@ -1,7 +1,24 @@
 using System;
+using System.Collections.Generic;
 
 namespace EasyWin
 {
+/// PLACEHOLDER (issue 6)
+internal static partial class WinSetup
+{
+    public static string MachineArch() { throw new NotImplementedException(); }
+    public static string ArchText(string arch) { throw new NotImplementedException(); }
+    public static string NormalizeDrive(string d) { throw new NotImplementedException(); }
+    public static List<WinImage> ParseImages(string xml) { throw new NotImplementedException(); }
+    public static bool IsOsImage(WinImage im) { throw new NotImplementedException(); }
+    public static WinSource OpenSource(string path, WinProgress progress) { throw new NotImplementedException(); }
+    public static string ArchProblem(WinImage im, bool isUefi) { throw new NotImplementedException(); }
+    public static long RequiredBytes(WinImage im) { throw new NotImplementedException(); }
+    public static long StagingBytesNeeded(WinSource src, bool withBoot) { throw new NotImplementedException(); }
+    public static string CheckUserName(string name) { throw new NotImplementedException(); }
+    public static string BitLockerProblem(string drive) { throw new NotImplementedException(); }
+}
+
 public class WinImage
 {
     public int Index;

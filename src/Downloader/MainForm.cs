@@ -53,16 +53,6 @@ namespace EasyWin
             public string Text;
         }
 
-        class EditionItem
-        {
-            public WinImage Image;
-            public bool Recommended;
-            public override string ToString()
-            {
-                return Image.Title + (Recommended ? " (Khuyên dùng)" : "");
-            }
-        }
-
         class WinDriveItem
         {
             public string Letter;
