@@ -220,7 +220,7 @@ namespace EasyWin
 
         // Tao o moi tu vung trong. Tra ve ky tu o (dang "E:") cho o moi.
         // Chi doc du lieu tu PrepareParams (khong dung control), chay duoc tren luong nen.
-        static string CreatePartitionCore(PrepareParams pp, WinProgress bg)
+        internal static string CreatePartitionCore(PrepareParams pp, WinProgress bg)
         {
             string target = pp.Source.IsUnallocated
                 ? "vùng trống trên ổ cứng số " + pp.Source.DiskNumber

@@ -7,27 +7,27 @@ namespace EasyWin
     // PLACEHOLDER (issue 5): Windows layer of MainForm
     public partial class MainForm : Form
     {
-        static string GetSystemDrive() { return "C:"; }
+        internal static string GetSystemDrive() { return "C:"; }
         static int GetPhysicalDiskNumber(string letter) { return -1; }
-        static bool IsSystemUefi() { return false; }
+        internal static bool IsSystemUefi() { return false; }
         internal static void RunPowerShellLines(string script, Action<string> onLine) { throw new NotImplementedException(); }
-        static string RunPowerShell(string script) { throw new NotImplementedException(); }
-        static List<PartInfo> ScanPartitionsFast(string systemDrive) { throw new NotImplementedException(); }
-        static List<PartInfo> ScanPartitions(string systemDrive) { throw new NotImplementedException(); }
+        internal static string RunPowerShell(string script) { throw new NotImplementedException(); }
+        internal static List<PartInfo> ScanPartitionsFast(string systemDrive) { throw new NotImplementedException(); }
+        internal static List<PartInfo> ScanPartitions(string systemDrive) { throw new NotImplementedException(); }
         static int Score(PartInfo p) { throw new NotImplementedException(); }
         static string MediaText(PartInfo p) { throw new NotImplementedException(); }
         static bool IsHdd(PartInfo p) { throw new NotImplementedException(); }
         static string BuildCreatePartitionScript(PartInfo src, long size, string label, string fs) { throw new NotImplementedException(); }
         internal static string StateFile { get { throw new NotImplementedException(); } }
         internal static string PartitionFile { get { throw new NotImplementedException(); } }
-        static void RecordGuids(List<string> guids) { throw new NotImplementedException(); }
-        static void RecordCreatedPartition(string volInfo) { throw new NotImplementedException(); }
+        internal static void RecordGuids(List<string> guids) { throw new NotImplementedException(); }
+        internal static void RecordCreatedPartition(string volInfo) { throw new NotImplementedException(); }
         internal static void DeleteRecordedEntries() { throw new NotImplementedException(); }
-        static string Bcd(string args, bool throwOnError) { throw new NotImplementedException(); }
-        static List<BcdBlock> EnumBcd(string args) { throw new NotImplementedException(); }
-        static bool IsWellKnownId(string id) { throw new NotImplementedException(); }
+        internal static string Bcd(string args, bool throwOnError) { throw new NotImplementedException(); }
+        internal static List<BcdBlock> EnumBcd(string args) { throw new NotImplementedException(); }
+        internal static bool IsWellKnownId(string id) { throw new NotImplementedException(); }
         internal static int RemoveRamdiskEntries(string drive) { throw new NotImplementedException(); }
-        static bool IsSecureBootEnabled() { throw new NotImplementedException(); }
+        internal static bool IsSecureBootEnabled() { throw new NotImplementedException(); }
         internal static string MountIso(string iso, out bool mounted) { throw new NotImplementedException(); }
         internal static void DismountIso(string iso) { throw new NotImplementedException(); }
         static CopyPlan BuildCopyPlan(string srcRoot, string targetRoot) { throw new NotImplementedException(); }

@@ -47,7 +47,7 @@ namespace EasyWin
             public readonly List<CopyItem> Items = new List<CopyItem>();
         }
 
-        class BcdBlock
+        internal class BcdBlock
         {
             public string Id;
             public string Text;
