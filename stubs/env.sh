@@ -1,0 +1,32 @@
+# Sourced (`source stubs/env.sh`): stands in for the Windows host around EasyWin on this Linux machine.
+# Puts stubs/bin (powershell.exe, bcdedit.exe) first on PATH, points the stand-ins at their state files,
+# sets SystemDrive, and starts (if not running) a local nginx that stands in for Microsoft's download server.
+_ew_root=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
+bash "$_ew_root/stubs/setup.sh" || return 1
+export PATH="$_ew_root/stubs/bin:$PATH"
+export EASYWIN_DISKS=${EASYWIN_DISKS:-$_ew_root/.state/disks.json}
+export EASYWIN_BCD=${EASYWIN_BCD:-$_ew_root/.state/bcd.json}
+export SystemDrive=C:
+export EASYWIN_WWW=$_ew_root/.state/www
+export EASYWIN_HTTP=$(cat "$_ew_root/.state/http")
+export EASYWIN_CATALOG11=$EASYWIN_HTTP/products.xml EASYWIN_CATALOG10=$EASYWIN_HTTP/products.xml
+if ! { [ -f "$_ew_root/.state/nginx.pid" ] && kill -0 "$(cat "$_ew_root/.state/nginx.pid")" 2>/dev/null; }; then
+  mkdir -p "$_ew_root/.state/nginx"
+  cat > "$_ew_root/.state/nginx.conf" <<CONF
+pid $_ew_root/.state/nginx.pid;
+error_log $_ew_root/.state/nginx/error.log;
+events {}
+http {
+  access_log off;
+  client_body_temp_path $_ew_root/.state/nginx;
+  types { text/xml xml; }
+  default_type application/octet-stream;
+  server {
+    listen ${EASYWIN_HTTP#http://};
+    root $EASYWIN_WWW;
+  }
+}
+CONF
+  nginx -p "$_ew_root/.state/nginx" -e "$_ew_root/.state/nginx/error.log" -c "$_ew_root/.state/nginx.conf" || return 1
+fi
+unset _ew_root
