@@ -6,7 +6,7 @@ $MB = [uint64]1MB
 
 function Load {
     if (-not (Test-Path -LiteralPath $env:EASYWIN_DISKS)) {
-        [IO.File]::Copy("$PSScriptRoot/../../disks.json", $env:EASYWIN_DISKS)
+        [IO.File]::Copy("$PSScriptRoot/../../disks.json", $env:EASYWIN_DISKS, $true)
     }
     $s = Get-Content -LiteralPath $env:EASYWIN_DISKS -Raw | ConvertFrom-Json
     if ($null -eq $s.Images) { $s | Add-Member Images @() -Force }
@@ -51,7 +51,7 @@ function VolObj($d, $p) {
     [pscustomobject]@{
         DriveLetter = $(if ($p.DriveLetter) { Letter $p.DriveLetter } else { $null })
         FileSystem = $p.FileSystem; FileSystemLabel = $p.Label; Size = [uint64]$p.Size
-        SizeRemaining = [uint64]$p.Size - [uint64]$p.Used; HealthStatus = 'Healthy'
+        SizeRemaining = [uint64]$p.Size - [uint64]$p.Used
         DriveType = $(if ($d.BusType -eq 'USB') { 'Removable' } else { 'Fixed' })
         Path = VolPath $p.Guid; UniqueId = VolPath $p.Guid; ObjectId = $p.Guid
     }
@@ -61,7 +61,7 @@ function ImageVol($i) {
     [pscustomobject]@{
         DriveLetter = Letter $i.DriveLetter; FileSystem = 'UDF'; DriveType = 'CD-ROM'
         FileSystemLabel = [IO.Path]::GetFileNameWithoutExtension($i.ImagePath).ToUpper()
-        Size = [uint64](Get-Item -LiteralPath $i.ImagePath).Length; SizeRemaining = [uint64]0; HealthStatus = 'Healthy'
+        Size = [uint64](Get-Item -LiteralPath $i.ImagePath).Length; SizeRemaining = [uint64]0
         Path = VolPath $i.Guid; UniqueId = VolPath $i.Guid; ObjectId = $i.Guid
     }
 }
@@ -94,7 +94,7 @@ function Get-Disk {
         [pscustomobject]@{
             Number = [uint32]$d.Number; FriendlyName = $d.FriendlyName; Size = [uint64]$d.Size
             PartitionStyle = $d.PartitionStyle; BusType = $d.BusType; IsOffline = [bool]$d.IsOffline
-            IsReadOnly = [bool]$d.IsReadOnly; LargestFreeExtent = $free; NumberOfPartitions = [uint32]@($d.Partitions).Count
+            IsReadOnly = [bool]$d.IsReadOnly; LargestFreeExtent = $free
         }
     }
 }
