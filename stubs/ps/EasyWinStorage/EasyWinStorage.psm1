@@ -116,7 +116,7 @@ function Get-Partition {
         ($null -eq $PartitionNumber -or $PartitionNumber -contains $_[1].PartitionNumber) -and
         (-not $Volume -or $Volume.ObjectId -eq $_[1].Guid)
     })
-    if (-not $found -and $PSBoundParameters.Count) {
+    if (-not $found -and ($DriveLetter -or $null -ne $DiskNumber -or $null -ne $PartitionNumber -or $Volume)) {
         Write-Error "No MSFT_Partition objects found with the given property values."
         return
     }
