@@ -180,18 +180,22 @@ function New-Partition {
     PartObj $hit[0] $hit[1]
 }
 
+# Changes the partition a cmdlet names ($do gets the state, the disk and the partition) and saves the state.
+function Change($id, $dn, $pn, $letter, $do) {
+    $s = Load
+    $hit = FindPart $s $id $dn $pn $letter
+    if ($hit) { & $do $s $hit[0] $hit[1]; Save $s }
+}
+
 function Format-Volume {
     [CmdletBinding(SupportsShouldProcess)] param([Parameter(ValueFromPipeline)]$InputObject, $Partition, [string]$DriveLetter,
         [string]$FileSystem = 'NTFS', [string]$NewFileSystemLabel = '', [switch]$Force)
     process {
-        $s = Load
-        if (-not $InputObject) { $InputObject = $Partition }
-        $hit = FindPart $s $InputObject.ObjectId $null $null $DriveLetter.ToUpper()
-        if (-not $hit) { return }
-        $hit[1].FileSystem = $FileSystem.ToUpper(); $hit[1].Label = $NewFileSystemLabel
-        $hit[1].Used = [math]::Min([uint64]$hit[1].Size, 16 * $MB)
-        Save $s
-        VolObj $hit[0] $hit[1]
+        Change "$($InputObject.ObjectId)$($Partition.ObjectId)" $null $null $DriveLetter.ToUpper() {
+            param($s, $d, $p)
+            $p.FileSystem = $FileSystem.ToUpper(); $p.Label = $NewFileSystemLabel; $p.Used = [math]::Min([uint64]$p.Size, 16 * $MB)
+            VolObj $d $p
+        }
     }
 }
 
@@ -199,15 +203,13 @@ function Add-PartitionAccessPath {
     [CmdletBinding()] param([Parameter(ValueFromPipeline)]$InputObject, [uint32]$DiskNumber, [uint32]$PartitionNumber,
         [string]$AccessPath, [switch]$AssignDriveLetter)
     process {
-        $s = Load
-        $hit = FindPart $s $InputObject.ObjectId $DiskNumber $PartitionNumber
-        if (-not $hit) { return }
-        $l = $(if ($AssignDriveLetter) { FreeLetter $s } else { $AccessPath.Substring(0, 1).ToUpper() })
-        if ($hit[1].DriveLetter -or @(AllParts $s | Where-Object { "$($_[1].DriveLetter)" -eq $l }).Count) {
-            Write-Error 'The requested access path is already in use.'; return
+        Change $InputObject.ObjectId $DiskNumber $PartitionNumber '' {
+            param($s, $d, $p)
+            $l = $(if ($AssignDriveLetter) { FreeLetter $s } else { $AccessPath.Substring(0, 1).ToUpper() })
+            if ($p.DriveLetter -or @(AllParts $s | Where-Object { "$($_[1].DriveLetter)" -eq $l }).Count) {
+                Write-Error 'The requested access path is already in use.'
+            } else { $p.DriveLetter = $l }
         }
-        $hit[1].DriveLetter = $l
-        Save $s
     }
 }
 
@@ -215,12 +217,11 @@ function Remove-PartitionAccessPath {
     [CmdletBinding()] param([Parameter(ValueFromPipeline)]$InputObject, [uint32]$DiskNumber, [uint32]$PartitionNumber,
         [string]$DriveLetter, [string]$AccessPath)
     process {
-        $s = Load
-        $hit = FindPart $s $InputObject.ObjectId $DiskNumber $PartitionNumber $DriveLetter.ToUpper()
-        if (-not $hit) { return }
-        if (-not $hit[1].DriveLetter -or $AccessPath.TrimEnd('\') -ne "$($hit[1].DriveLetter):") { Write-Error 'The access path is not valid.'; return }
-        $hit[1].DriveLetter = ''
-        Save $s
+        Change $InputObject.ObjectId $DiskNumber $PartitionNumber $DriveLetter.ToUpper() {
+            param($s, $d, $p)
+            if ($p.DriveLetter -and $AccessPath.TrimEnd('\') -eq "$($p.DriveLetter):") { $p.DriveLetter = '' }
+            else { Write-Error 'The access path is not valid.' }
+        }
     }
 }
 
@@ -228,11 +229,10 @@ function Set-Partition {
     [CmdletBinding()] param([Parameter(ValueFromPipeline)]$InputObject, [uint32]$DiskNumber, [uint32]$PartitionNumber,
         [string]$DriveLetter, [bool]$NoDefaultDriveLetter)
     process {
-        $s = Load
-        $hit = FindPart $s $InputObject.ObjectId $DiskNumber $PartitionNumber $DriveLetter.ToUpper()
-        if (-not $hit) { return }
-        $hit[1] | Add-Member NoDefaultDriveLetter $NoDefaultDriveLetter -Force
-        Save $s
+        Change $InputObject.ObjectId $DiskNumber $PartitionNumber $DriveLetter.ToUpper() {
+            param($s, $d, $p)
+            $p | Add-Member NoDefaultDriveLetter $NoDefaultDriveLetter -Force
+        }
     }
 }
 
@@ -241,21 +241,17 @@ function Resize-Partition {
     $sup = Get-PartitionSupportedSize -DiskNumber $DiskNumber -PartitionNumber $PartitionNumber
     if (-not $sup) { return }
     if ($Size -lt $sup.SizeMin -or $Size -gt $sup.SizeMax) { Write-Error 'Size Not Supported'; return }
-    $s = Load
-    $hit = FindPart $s $null $DiskNumber $PartitionNumber
-    $hit[1].Size = $Size
-    Save $s
+    Change $null $DiskNumber $PartitionNumber '' { param($s, $d, $p) $p.Size = $Size }
 }
 
 function Remove-Partition {
     [CmdletBinding(SupportsShouldProcess)] param([Parameter(ValueFromPipeline)]$InputObject, [uint32]$DiskNumber,
         [uint32]$PartitionNumber, [string]$DriveLetter)
     process {
-        $s = Load
-        $hit = FindPart $s $InputObject.ObjectId $DiskNumber $PartitionNumber $DriveLetter.ToUpper()
-        if (-not $hit) { return }
-        $hit[0].Partitions = @($hit[0].Partitions | Where-Object { $_.Guid -ne $hit[1].Guid })
-        Save $s
+        Change $InputObject.ObjectId $DiskNumber $PartitionNumber $DriveLetter.ToUpper() {
+            param($s, $d, $p)
+            $d.Partitions = @($d.Partitions | Where-Object { $_.Guid -ne $p.Guid })
+        }
     }
 }
 
