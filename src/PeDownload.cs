@@ -326,7 +326,7 @@ namespace EasyWin
             }
             try { File.Delete(okTag); } catch { }
 
-            long have = HaveBytes(rel, Path.GetPathRoot(dir).Substring(0, 2));
+            long have = HaveBytes(rel, WinSetup.NormalizeDrive(Path.GetPathRoot(dir)));
             DriveInfo drv = new DriveInfo(Path.GetPathRoot(dir));
             if (drv.AvailableFreeSpace + have < SpaceNeeded(rel))
                 throw new WinSetupException("space", "Ổ " + drv.Name.Substring(0, 2)
