@@ -73,7 +73,7 @@ namespace EasyWin
             if (!Environment.Is64BitProcess && Environment.Is64BitOperatingSystem)
                 dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Sysnative");
             string p = Path.Combine(dir, name);
-            return File.Exists(p) ? p : Path.GetFileName(name);
+            return File.Exists(p) ? p : Path.GetFileName(name.Replace('\\', '/'));
         }
 
         internal static string RunCommand(string exe, string args, out int exitCode)
