@@ -19,7 +19,7 @@ namespace EasyWin
             "{b2721d73-1db4-4c62-bf78-c548a880142d}", "{466f5a88-0af2-4f76-9038-095b170dc21c}",
             "{fa926493-6f1c-4193-a414-58f0b2456d1e}", "{1cae1eb7-a0df-4d4d-9851-4860e34ef535}",
             "{ae5534e0-a924-466c-b836-758539a3ee3a}", "{7ea2e1ac-2e61-4728-aaa3-896d9d0a9f0e}",
-            "{6efb52bf-1766-41db-a6b3-0ee5eff72bd7}", "{1afa9c49-16ab-4a5c-4a90-212802da9460}",
+            "{6efb52bf-1766-41db-a6b3-0ee5eff72bd7}", "{1afa9c49-16ab-4a5c-901b-212802da9460}",
             "{4636856e-540f-4170-a130-a84776f4c654}", "{0ce4991b-e6b3-4b16-b23c-5e0d9250e5d9}",
             "{5189b25c-5558-4bf2-bca4-289b11bd29e2}", "{7ff607e0-4395-11db-b0de-0800200c9a66}",
             "{313e8eed-7098-4586-a9bf-309c61f8d449}", "{7619dcc9-fafe-11d9-b411-000476eba25f}"
@@ -202,7 +202,7 @@ try {
             try
             {
                 Bcd("/set " + id + " device partition=" + drive, true);
-                Bcd("/set " + id + @" path \EFI\boot\bootx64.efi", true);
+                Bcd("/set " + id + @" path ""\EFI\boot\bootx64.efi""", true);
                 Bcd("/set {fwbootmgr} displayorder " + id + " /addlast", true);
             }
             catch
