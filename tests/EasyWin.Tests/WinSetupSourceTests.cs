@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -24,6 +25,19 @@ namespace EasyWin.Tests
             File.Copy(Data("boot.wim"), Path.Combine(root, "sources", "boot.wim"));
             File.WriteAllText(Path.Combine(root, "boot", "boot.sdi"), "sdi");
             return root;
+        }
+
+        // Job 6: the catalog (local stand-in of Microsoft's products.xml) and the editions read from the remote ESD.
+        [Fact]
+        public void MicrosoftDownloadListsLanguagesAndEditions()
+        {
+            List<WinDownloadItem> cat = WinDownload.LoadCatalog(11);
+            Assert.Equal(new[] { "en-us", "fr-fr" }, cat.Select(i => i.LanguageCode));
+            WinSource src = WinDownload.OpenRemote(cat[1]);
+            Assert.True(src.NeedsDownload);
+            Assert.Equal(new[] { "Professional", "Core" }, src.Images.Select(i => i.EditionId));
+            Assert.Equal(WinSetup.MachineArch(), src.Images[0].Arch);
+            Assert.Equal("fr-fr", src.Images[0].Language);
         }
 
         [Fact]
