@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace EasyWin.Tests
+{
+    public class WinSetupReinstallTests
+    {
+        // Drive letters do not exist here: "E:\EasyWin_Job" is a folder of that name in the current folder.
+        static void InFolder(string dir, Action act)
+        {
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try { act(); }
+            finally { Environment.CurrentDirectory = cwd; }
+        }
+
+        [Fact]
+        public void StagedJobIsFoundArmedAndCancelled()
+        {
+            using (var st = new Stand())
+                InFolder(st.Dir, () =>
+                {
+                    var plan = new WinReinstallPlan { StagingDrive = "E:", TargetDrive = "C:", JobId = "job1" };
+                    string dir = WinSetup.JobDir("E:");
+                    Directory.CreateDirectory(dir);
+                    WinSetup.WriteJob(dir, plan);
+                    string entry = MainForm.ExtractGuid(MainForm.Bcd("/create /d \"EasyWin\" /application osloader", true));
+                    WinSetup.AddRecord(dir, "Entry", entry);
+
+                    WinStagedJob job = WinSetup.ReadJob("E:");
+                    Assert.Equal("job1", job.JobId);
+                    Assert.Null(job.Result);
+                    Assert.False(job.Armed || job.InUse);
+
+                    WinSetup.ArmReboot(plan, null);
+                    Assert.Contains(entry, MainForm.EnumBcd("/enum {bootmgr}")[0].Text);   // bootsequence
+                    File.WriteAllText(Path.Combine(dir, WinSetup.ResultFile), "SAFE \r\n");
+                    File.WriteAllText(Path.Combine(dir, WinSetup.LogFile), "[1/1/2025 10:00] Dung lai\r\n");
+                    job = WinSetup.ReadJob("E:");
+                    Assert.True(job.Armed);
+                    Assert.Equal("SAFE", job.Result);
+                    Assert.Contains("Dung lai", job.LogText);
+
+                    WinSetup.CancelReinstall("E:", null);
+                    Assert.False(Directory.Exists(dir));
+                    Assert.DoesNotContain(entry, MainForm.Bcd("/enum all /v", false));
+                });
+        }
+
+        [Fact]
+        public void PromoteScriptChecksBeforeFormattingAndFollowsThePlan()
+        {
+            var plan = new WinReinstallPlan { JobId = "job1", Image = new WinImage { Index = 6 }, KeepDrivers = false };
+            string plain = WinSetup.BuildPromoteScript(plan, "install.esd", "{e}", "{d}");
+            Assert.True(plain.LastIndexOf("goto :safe") < plain.IndexOf("format fs=ntfs"));
+            Assert.Contains("dism /Get-ImageInfo /ImageFile:\"%F%\\install.esd\" /Index:6", plain);
+            Assert.DoesNotContain("/Add-Driver", plain);
+            Assert.DoesNotContain("delete volume", plain);
+            Assert.True(plain.All(c => c < 128));
+
+            plan.KeepDrivers = true;
+            plan.AutoStageFrom = "C:";
+            string full = WinSetup.BuildPromoteScript(plan, "install.swm", "{e}", "{d}");
+            Assert.Contains("/SWMFile:\"%F%\\install*.swm\"", full);
+            Assert.True(full.IndexOf("/Apply-Image") < full.IndexOf("/Add-Driver"));
+            Assert.True(full.IndexOf("bcdboot") < full.IndexOf("delete volume"));
+            Assert.Contains("bcdedit /delete {e} /f", full);
+        }
+    }
+}
