@@ -115,7 +115,8 @@ try {
         StringBuilder sb = new StringBuilder();
         sb.AppendLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
         sb.AppendLine("<unattend xmlns=\"urn:schemas-microsoft-com:unattend\">");
-        sb.AppendLine("  <settings pass=\"specialize\">");
+        bool specialize = !string.IsNullOrEmpty(s.ComputerName) || s.PreventDeviceEncryption;
+        if (specialize) sb.AppendLine("  <settings pass=\"specialize\">");
         if (!string.IsNullOrEmpty(s.ComputerName))
         {
             Component(sb, "Microsoft-Windows-Shell-Setup", arch);
@@ -128,7 +129,7 @@ try {
             sb.AppendLine("      <PreventDeviceEncryption>true</PreventDeviceEncryption>");
             sb.AppendLine("    </component>");
         }
-        sb.AppendLine("  </settings>");
+        if (specialize) sb.AppendLine("  </settings>");
         sb.AppendLine("  <settings pass=\"oobeSystem\">");
         Component(sb, "Microsoft-Windows-International-Core", arch);
         sb.AppendLine("      <InputLocale>" + X(s.InputLocale) + "</InputLocale>");

@@ -314,33 +314,23 @@ try {
         sb.AppendLine("dism /Get-ImageInfo " + img + " >>\"%LOG%\" 2>&1");
         sb.AppendLine("if errorlevel 1 goto :safe");
         sb.AppendLine("");
-        sb.AppendLine("call :log \"Dinh dang o %T%\"");
-        sb.AppendLine("> " + dp + " echo select volume %T:~0,1%");
-        sb.AppendLine(">> " + dp + " echo format fs=ntfs label=\"" + plan.TargetLabel + "\" quick");
-        sb.AppendLine("set \"MSG=Khong dinh dang duoc o %T%\"");
-        sb.AppendLine("diskpart /s " + dp + " >>\"%LOG%\" 2>&1");
-        sb.AppendLine("if errorlevel 1 goto :fail");
-        sb.AppendLine("call :log \"Bung bo cai vao o %T%\"");
-        sb.AppendLine("set \"MSG=Khong bung duoc bo cai\"");
-        sb.AppendLine("dism /Apply-Image " + img + " /ApplyDir:%T%\\");
-        sb.AppendLine("if errorlevel 1 goto :fail");
+        Step(sb, "Dinh dang o %T%", "Khong dinh dang duoc o %T%",
+             "> " + dp + " echo select volume %T:~0,1%",
+             ">> " + dp + " echo format fs=ntfs label=\"" + plan.TargetLabel + "\" quick",
+             "diskpart /s " + dp + " >>\"%LOG%\" 2>&1");
+        Step(sb, "Bung bo cai vao o %T%", "Khong bung duoc bo cai", "dism /Apply-Image " + img + " /ApplyDir:%T%\\");
         if (plan.KeepDrivers)
         {
             sb.AppendLine("call :log \"Them lai driver cua may\"");
             sb.AppendLine("dism /Image:%T%\\ /Add-Driver /Driver:\"%F%\\drivers\" /Recurse >>\"%LOG%\" 2>&1");
             sb.AppendLine("if errorlevel 1 call :log \"Canh bao: chua them lai duoc driver\"");
         }
-        sb.AppendLine("call :log \"Dat tep tra loi va ung dung\"");
-        sb.AppendLine("mkdir \"%T%\\Windows\\Panther\" 2>nul");
-        sb.AppendLine("set \"MSG=Khong chep duoc tep tra loi\"");
-        sb.AppendLine("copy /y \"%F%\\unattend.xml\" \"%T%\\Windows\\Panther\\unattend.xml\" >nul");
-        sb.AppendLine("if errorlevel 1 goto :fail");
+        Step(sb, "Dat tep tra loi va ung dung", "Khong chep duoc tep tra loi",
+             "mkdir \"%T%\\Windows\\Panther\" 2>nul",
+             "copy /y \"%F%\\unattend.xml\" \"%T%\\Windows\\Panther\\unattend.xml\" >nul");
         sb.AppendLine("if exist \"%F%\\" + WinApps.DirName + "\\install.cmd\" xcopy /e /i /y /q \"%F%\\" + WinApps.DirName +
                       "\" \"%T%\\Windows\\Setup\\" + WinApps.DirName + "\" >nul");
-        sb.AppendLine("call :log \"Tao muc khoi dong\"");
-        sb.AppendLine("set \"MSG=Khong tao duoc muc khoi dong cho Windows moi\"");
-        sb.AppendLine("bcdboot %T%\\Windows >>\"%LOG%\" 2>&1");
-        sb.AppendLine("if errorlevel 1 goto :fail");
+        Step(sb, "Tao muc khoi dong", "Khong tao duoc muc khoi dong cho Windows moi", "bcdboot %T%\\Windows >>\"%LOG%\" 2>&1");
         sb.AppendLine("bcdedit /delete " + entry + " /f >>\"%LOG%\" 2>&1");
         sb.AppendLine("bcdedit /delete " + device + " /f >>\"%LOG%\" 2>&1");
         sb.AppendLine("rd /s /q \"%F%\"");
@@ -384,6 +374,15 @@ try {
         sb.AppendLine("echo   %~1");
         sb.AppendLine("exit /b 0");
         return sb.ToString().Replace("\r\n", "\n").Replace("\n", "\r\n");
+    }
+
+    // Một bước sau khi đã định dạng: ghi nhật ký, chạy lệnh, lỗi thì dừng với kết quả FAIL.
+    static void Step(StringBuilder sb, string log, string msg, params string[] commands)
+    {
+        sb.AppendLine("call :log \"" + log + "\"");
+        sb.AppendLine("set \"MSG=" + msg + "\"");
+        foreach (string c in commands) sb.AppendLine(c);
+        sb.AppendLine("if errorlevel 1 goto :fail");
     }
 }
 }
