@@ -49,6 +49,30 @@ namespace EasyWin.Tests
                 });
         }
 
+        static long SizeOf(string letter)
+        {
+            PartInfo p = MainForm.ScanPartitionsFast("C:").Find(x => x.Letter == letter);
+            return p == null ? 0 : p.Size;
+        }
+
+        [Fact]
+        public void SpaceBorrowedFromCIsRecordedAndGivenBackOnCancel()
+        {
+            using (var st = new Stand())
+                InFolder(st.Dir, () =>
+                {
+                    long c = SizeOf("C:");
+                    string s = WinSetup.CreateTempStagePartition("C:", 16L << 30, null);
+                    Assert.Equal(16L << 30, SizeOf(s));
+                    Assert.True(SizeOf("C:") <= c - (16L << 30));
+                    Assert.NotNull(WinSetup.ReadJob(s));          // found at the next start even if the app stops here
+
+                    WinSetup.CancelReinstall(s, null);
+                    Assert.Equal(0, SizeOf(s));
+                    Assert.Equal(c, SizeOf("C:"));
+                });
+        }
+
         [Fact]
         public void PromoteScriptChecksBeforeFormattingAndFollowsThePlan()
         {
