@@ -110,7 +110,7 @@ try {
     }
 
     // Tệp trả lời cho lần khởi động đầu (specialize + oobeSystem), đặt ở Windows\Panther\unattend.xml.
-    internal static string BuildAnswerFile(WinUserSetup s, string arch, bool apps)
+    static string BuildAnswerFile(WinUserSetup s, string arch, bool apps)
     {
         StringBuilder sb = new StringBuilder();
         sb.AppendLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
