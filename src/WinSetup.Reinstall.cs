@@ -58,7 +58,7 @@ try {
         string s = NormalizeDrive(plan.StagingDrive), t = NormalizeDrive(plan.TargetDrive);
         plan.IsUefi = MainForm.IsSystemUefi();
         plan.JobId = Guid.NewGuid().ToString("N");
-        string dir = OpenJob(s), files = s + FilesPath;
+        string dir = OpenJob(s), files = Path.Combine(dir, "files");   // = s + FilesPath
         WriteJob(dir, plan);
         if (Directory.Exists(files)) Directory.Delete(files, true);   // còn sót từ lần trước
         Directory.CreateDirectory(files);
