@@ -1,44 +1,69 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Xunit;
 
 namespace EasyWin.Tests
 {
-    // Job 5: cleaning WinPE entries out of the boot menu, on the stand-in boot store.
+    // Job 4 (the WinPE drive in the dual-boot menu) and job 5 (cleaning WinPE entries out of the boot menu),
+    // on the stand-in boot store.
     public class BootMenuTests
     {
         static readonly Type MF = typeof(MainForm);
 
-        // Như ConfigureDualBoot: thiết bị ramdisk + loader WinPE của ổ drive
-        static string AddWinPe(string drive, string name)
+        // The install worker on a drive that already holds WinPE: only the boot menu is configured.
+        // No drive letters here: "E:\SSTR\boot.sdi" is a file of that name in the current folder.
+        static void InstallDualBoot(MainForm f, string drive, string name)
         {
-            string dev = MainForm.ExtractGuid(MainForm.Bcd("/create /device", true));
-            MainForm.Bcd("/set " + dev + " ramdisksdidevice partition=" + drive, true);
-            MainForm.Bcd("/set " + dev + " ramdisksdipath \"\\SSTR\\boot.sdi\"", true);
-            string os = MainForm.ExtractGuid(MainForm.Bcd("/create /application osloader /d \"" + name + "\"", true));
-            string ramdisk = "\"ramdisk=[" + drive + "]\\SSTR\\strelec11x64Eng.wim," + dev + "\"";
-            MainForm.Bcd("/set " + os + " device " + ramdisk, true);
-            MainForm.Bcd("/set " + os + " osdevice " + ramdisk, true);
-            MainForm.Bcd("/set " + os + " winpe Yes", true);
-            MainForm.Bcd("/displayorder " + os + " /addlast", true);
-            return dev;
+            foreach (string file in new[] { @"\SSTR\boot.sdi", @"\SSTR\strelec11x64Eng.wim" }) File.WriteAllText(drive + file, "");
+            var p = new InstallParams
+            {
+                TargetDrive = drive, TargetRoot = drive + "\\", SkipCopy = true, BootName = name, TimeoutSeconds = 7,
+                SelectedWim = new WimItem { RelativePath = @"\SSTR\strelec11x64Eng.wim" }
+            };
+            Priv.Call(f, "RunWinPeInstall", p, (WinProgress)((pct, msg, important) => { }));
         }
 
         static List<MainForm.BcdBlock> Menu() { return (List<MainForm.BcdBlock>)Priv.Call(MF, "FindMenuEntries"); }
 
         static bool InStore(string id) { return MainForm.Bcd("/enum all /v", false).Contains(id); }
 
+        static string Device(MainForm.BcdBlock loader) { return MainForm.ExtractGuid(loader.Text.Substring(loader.Text.IndexOf(".wim,"))); }
+
+        [Fact]
+        public void DualBootAddsOneMenuEntryPerDrive()
+        {
+            using (new Stand())
+            using (var f = new MainForm())
+            {
+                InstallDualBoot(f, "E:", "WinPE Strelec");
+                InstallDualBoot(f, "E:", "WinPE Strelec");   // cài lại: mục cũ của ổ được thay, không nhân đôi
+                MainForm.BcdBlock entry = Assert.Single(Menu());
+                Assert.Contains(@"ramdisk=[E:]\SSTR\strelec11x64Eng.wim", entry.Text);
+                Assert.Equal("WinPE Strelec", (string)Priv.Call(MF, "BcdDescription", entry));
+                string bootmgr = MainForm.EnumBcd("/enum {bootmgr}")[0].Text;
+                Assert.Contains(entry.Id, bootmgr);
+                Assert.Matches(@"timeout\s+7", bootmgr);
+                string[] recorded = File.ReadAllLines(MainForm.StateFile);   // cho Gỡ cài đặt
+                Assert.Contains(entry.Id, recorded);
+                Assert.Contains(Device(entry), recorded);
+            }
+        }
+
         [Fact]
         public void CleaningTheBootMenuRemovesOnlyWinPeEntries()
         {
             using (new Stand())
+            using (var f = new MainForm())
             {
-                string devE = AddWinPe("E:", "WinPE E");
-                string devG = AddWinPe("G:", "WinPE G");
+                InstallDualBoot(f, "E:", "WinPE E");
+                InstallDualBoot(f, "G:", "WinPE G");
                 List<MainForm.BcdBlock> loaders = MainForm.EnumBcd("/enum osloader");
                 Assert.Equal(4, loaders.Count);   // Windows 11, WinRE, hai mục WinPE
                 Assert.All(loaders, b => Assert.Matches(@"^\{[0-9a-f-]{36}\}$", b.Id));
-                Assert.Equal(2, Menu().Count);
+                List<MainForm.BcdBlock> menu = Menu();
+                Assert.Equal(2, menu.Count);
+                string devE = Device(menu[0]), devG = Device(menu[1]);
                 Assert.True(MainForm.IsWellKnownId("{bootmgr}") && MainForm.IsWellKnownId("{9DEA862C-5CDD-4E70-ACC1-F32B344D4795}"));
                 Assert.False(MainForm.IsWellKnownId(devE));
 
@@ -48,7 +73,7 @@ namespace EasyWin.Tests
                 Assert.True(InStore(devG));
 
                 string orphan = MainForm.ExtractGuid(MainForm.Bcd("/create /device", true));
-                MainForm.Bcd("/set " + orphan + " ramdisksdipath \\boot\\boot.sdi", true);
+                MainForm.Bcd("/set " + orphan + " ramdisksdipath \"\\boot\\boot.sdi\"", true);
                 Assert.Equal(1, MainForm.RemoveRamdiskEntries(null));
                 Assert.Equal(1, (int)Priv.Call(MF, "RemoveOrphanRamdiskDevices"));
                 Assert.Empty(Menu());

@@ -43,14 +43,17 @@ namespace EasyWin.Tests
         }
     }
 
-    // Own copies of the stand-ins' state for one test (stubs/ seeds a missing state file).
+    // Own copies of the stand-ins' state for one test (stubs/ seeds a missing state file), run in its own folder:
+    // drive letters do not exist here, so "E:\x" is a file of that name in the current folder.
     sealed class Stand : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "easywin-test-" + Guid.NewGuid().ToString("N"));
+        readonly string cwd = Environment.CurrentDirectory;
 
         public Stand()
         {
             Directory.CreateDirectory(Dir);
+            Environment.CurrentDirectory = Dir;
             Environment.SetEnvironmentVariable("EASYWIN_DISKS", Path.Combine(Dir, "disks.json"));
             Environment.SetEnvironmentVariable("EASYWIN_BCD", Path.Combine(Dir, "bcd.json"));
             Environment.SetEnvironmentVariable("ProgramData", Path.Combine(Dir, "ProgramData"));
@@ -68,6 +71,7 @@ namespace EasyWin.Tests
 
         public void Dispose()
         {
+            Environment.CurrentDirectory = cwd;
             try { Directory.Delete(Dir, true); } catch { }
         }
     }

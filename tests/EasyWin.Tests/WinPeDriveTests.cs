@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 namespace EasyWin.Tests
@@ -49,32 +51,49 @@ namespace EasyWin.Tests
         }
 
         [Fact]
-        public void UninstallDeletesTheCreatedWinPeDriveAndGivesItsSpaceBack()
+        public void UninstallRemovesAppTracesBootEntriesAndTheCreatedWinPeDrive()
         {
-            using (new Stand())
+            using (var st = new Stand())
+            using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
                 List<PartInfo> parts = MainForm.ScanPartitionsFast("C:");
                 long dSize = parts.Single(p => p.Letter == "D:").Size;
                 string drive = CreateOnD(parts);
+                string entry = MainForm.ExtractGuid(MainForm.Bcd("/copy {bootmgr} /d \"WinPE\"", true));
+                MainForm.RecordGuids(new List<string> { entry });
+                string shortcut = Path.Combine(st.Dir, "EasyWin.lnk"), startMenu = Path.Combine(st.Dir, "EasyWin");
+                File.WriteAllText(shortcut, "");
+                Directory.CreateDirectory(startMenu);
+                using (RegistryKey k = hklm.CreateSubKey(UninstallForm.UninstallKey))
+                {
+                    k.SetValue("DesktopShortcut", shortcut);
+                    k.SetValue("StartMenuFolder", startMenu);
+                }
 
-                List<WinPePart> found = UninstallForm.FindCreatedPartitions();
-                WinPePart pe = Assert.Single(found);
-                Assert.True(pe.Letter + ":" == drive && pe.SourceLetter == "D" && pe.Adjacent && pe.Size == 10 * GB);
+                using (var f = new UninstallForm())
+                {
+                    f.Show();
+                    for (int i = 0; i < 200 && Priv.Get<bool>(f, "loadingParts"); i++) { Application.DoEvents(); Thread.Sleep(50); }
+                    WinPePart pe = Assert.Single(Priv.Get<List<WinPePart>>(f, "parts"));
+                    Assert.True(pe.Letter + ":" == drive && pe.SourceLetter == "D" && pe.Adjacent && pe.Size == 10 * GB);
+                    Assert.Contains("trả lại cho ổ D:", Priv.Get<ChoiceCard>(f, "chkPart").Description);
 
-                var form = (UninstallForm)FormatterServices.GetUninitializedObject(typeof(UninstallForm));
-                GC.SuppressFinalize(form);
-                Priv.Set(form, "parts", found);
-                var opt = new UninstallOptions { Boot = true };
-                opt.Partitions.AddRange(found);
-                var e = new DoWorkEventArgs(opt);
-                Priv.Call(form, "Worker_DoWork", new BackgroundWorker { WorkerReportsProgress = true }, e);
+                    // What "Gỡ cài đặt" hands its worker once confirmed, everything ticked
+                    var opt = new UninstallOptions { App = true, Boot = true };
+                    opt.Partitions.Add(pe);
+                    var e = new DoWorkEventArgs(opt);
+                    Priv.Call(f, "Worker_DoWork", new BackgroundWorker { WorkerReportsProgress = true }, e);
+                    Assert.Empty((List<string>)e.Result);
+                }
 
-                Assert.Empty((List<string>)e.Result);
                 Assert.Empty(UninstallForm.FindCreatedPartitions());
                 List<PartInfo> after = MainForm.ScanPartitionsFast("C:");
                 Assert.DoesNotContain(after, p => p.Letter == drive);
                 Assert.Equal(dSize, after.Single(p => p.Letter == "D:").Size);
+                Assert.DoesNotContain(entry, MainForm.Bcd("/enum all /v", false));
                 Assert.False(Directory.Exists(Path.GetDirectoryName(MainForm.PartitionFile)));
+                Assert.Null(hklm.OpenSubKey(UninstallForm.UninstallKey));
+                Assert.False(File.Exists(shortcut) || Directory.Exists(startMenu));
             }
         }
     }

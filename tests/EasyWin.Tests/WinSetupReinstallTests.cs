@@ -7,46 +7,36 @@ namespace EasyWin.Tests
 {
     public class WinSetupReinstallTests
     {
-        // Drive letters do not exist here: "E:\EasyWin_Job" is a folder of that name in the current folder.
-        static void InFolder(string dir, Action act)
-        {
-            string cwd = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = dir;
-            try { act(); }
-            finally { Environment.CurrentDirectory = cwd; }
-        }
-
         [Fact]
         public void StagedJobIsFoundArmedAndCancelled()
         {
-            using (var st = new Stand())
-                InFolder(st.Dir, () =>
-                {
-                    var plan = new WinReinstallPlan { StagingDrive = "E:", TargetDrive = "C:", JobId = "job1" };
-                    string dir = WinSetup.JobDir("E:");
-                    Directory.CreateDirectory(dir);
-                    WinSetup.WriteJob(dir, plan);
-                    string entry = MainForm.ExtractGuid(MainForm.Bcd("/create /d \"EasyWin\" /application osloader", true));
-                    WinSetup.AddRecord(dir, "Entry", entry);
+            using (new Stand())
+            {
+                var plan = new WinReinstallPlan { StagingDrive = "E:", TargetDrive = "C:", JobId = "job1" };
+                string dir = WinSetup.JobDir("E:");
+                Directory.CreateDirectory(dir);
+                WinSetup.WriteJob(dir, plan);
+                string entry = MainForm.ExtractGuid(MainForm.Bcd("/create /d \"EasyWin\" /application osloader", true));
+                WinSetup.AddRecord(dir, "Entry", entry);
 
-                    WinStagedJob job = WinSetup.ReadJob("E:");
-                    Assert.Equal("job1", job.JobId);
-                    Assert.Null(job.Result);
-                    Assert.False(job.Armed || job.InUse);
+                WinStagedJob job = WinSetup.ReadJob("E:");
+                Assert.Equal("job1", job.JobId);
+                Assert.Null(job.Result);
+                Assert.False(job.Armed || job.InUse);
 
-                    WinSetup.ArmReboot(plan, null);
-                    Assert.Contains(entry, MainForm.EnumBcd("/enum {bootmgr}")[0].Text);   // bootsequence
-                    File.WriteAllText(Path.Combine(dir, WinSetup.ResultFile), "SAFE \r\n");
-                    File.WriteAllText(Path.Combine(dir, WinSetup.LogFile), "[1/1/2025 10:00] Dung lai\r\n");
-                    job = WinSetup.ReadJob("E:");
-                    Assert.True(job.Armed);
-                    Assert.Equal("SAFE", job.Result);
-                    Assert.Contains("Dung lai", job.LogText);
+                WinSetup.ArmReboot(plan, null);
+                Assert.Contains(entry, MainForm.EnumBcd("/enum {bootmgr}")[0].Text);   // bootsequence
+                File.WriteAllText(Path.Combine(dir, WinSetup.ResultFile), "SAFE \r\n");
+                File.WriteAllText(Path.Combine(dir, WinSetup.LogFile), "[1/1/2025 10:00] Dung lai\r\n");
+                job = WinSetup.ReadJob("E:");
+                Assert.True(job.Armed);
+                Assert.Equal("SAFE", job.Result);
+                Assert.Contains("Dung lai", job.LogText);
 
-                    WinSetup.CancelReinstall("E:", null);
-                    Assert.False(Directory.Exists(dir));
-                    Assert.DoesNotContain(entry, MainForm.Bcd("/enum all /v", false));
-                });
+                WinSetup.CancelReinstall("E:", null);
+                Assert.False(Directory.Exists(dir));
+                Assert.DoesNotContain(entry, MainForm.Bcd("/enum all /v", false));
+            }
         }
 
         static long SizeOf(string letter)
@@ -58,19 +48,18 @@ namespace EasyWin.Tests
         [Fact]
         public void SpaceBorrowedFromCIsRecordedAndGivenBackOnCancel()
         {
-            using (var st = new Stand())
-                InFolder(st.Dir, () =>
-                {
-                    long c = SizeOf("C:");
-                    string s = WinSetup.CreateTempStagePartition("C:", 16L << 30, null);
-                    Assert.Equal(16L << 30, SizeOf(s));
-                    Assert.True(SizeOf("C:") <= c - (16L << 30));
-                    Assert.NotNull(WinSetup.ReadJob(s));          // found at the next start even if the app stops here
+            using (new Stand())
+            {
+                long c = SizeOf("C:");
+                string s = WinSetup.CreateTempStagePartition("C:", 16L << 30, null);
+                Assert.Equal(16L << 30, SizeOf(s));
+                Assert.True(SizeOf("C:") <= c - (16L << 30));
+                Assert.NotNull(WinSetup.ReadJob(s));          // found at the next start even if the app stops here
 
-                    WinSetup.CancelReinstall(s, null);
-                    Assert.Equal(0, SizeOf(s));
-                    Assert.Equal(c, SizeOf("C:"));
-                });
+                WinSetup.CancelReinstall(s, null);
+                Assert.Equal(0, SizeOf(s));
+                Assert.Equal(c, SizeOf("C:"));
+            }
         }
 
         [Fact]
