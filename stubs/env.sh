@@ -10,7 +10,9 @@ export SystemDrive=C:
 export EASYWIN_WWW=$_ew_root/.state/www
 export EASYWIN_HTTP=$(cat "$_ew_root/.state/http")
 export EASYWIN_CATALOG11=$EASYWIN_HTTP/products.xml EASYWIN_CATALOG10=$EASYWIN_HTTP/products.xml
-if ! { [ -f "$_ew_root/.state/nginx.pid" ] && kill -0 "$(cat "$_ew_root/.state/nginx.pid")" 2>/dev/null; }; then
+_ew_port=${EASYWIN_HTTP##*:}
+# The port is this checkout's own: a server already answering there serves this folder.
+if ! (exec 3<>"/dev/tcp/127.0.0.1/$_ew_port") 2>/dev/null; then
   mkdir -p "$_ew_root/.state/nginx"
   cat > "$_ew_root/.state/nginx.conf" <<CONF
 pid $_ew_root/.state/nginx.pid;
@@ -29,4 +31,4 @@ http {
 CONF
   nginx -p "$_ew_root/.state/nginx" -e "$_ew_root/.state/nginx/error.log" -c "$_ew_root/.state/nginx.conf" || return 1
 fi
-unset _ew_root
+unset _ew_root _ew_port
