@@ -26,7 +26,7 @@ try {
         if (plan.FormatTarget)
         {
             progress.ReportProgress(1, "Đang định dạng ổ " + t + " (NTFS, tên \"" + plan.TargetLabel + "\")...");
-            Ps(FormatScript.Replace("__L__", t.Substring(0, 1)).Replace("__LABEL__", plan.TargetLabel.Replace("'", "''")));
+            MainForm.RunPsResult(FormatScript.Replace("__L__", t.Substring(0, 1)).Replace("__LABEL__", plan.TargetLabel.Replace("'", "''")));
         }
 
         progress.ReportProgress(3, "Đang bung " + plan.Image.Title + " vào ổ " + t + " (mất 10-30 phút, KHÔNG tắt máy)...");
@@ -231,7 +231,7 @@ try {
         }
     }
 
-    // Chạy kịch bản PowerShell in OK|/ERR|: trả về toàn bộ đầu ra, ERR| thành lỗi cho người dùng.
+    // Như MainForm.RunPsResult nhưng trả về toàn bộ đầu ra (các dòng EXT| của kịch bản xoá ổ), ERR| thành lỗi cho người dùng.
     static string Ps(string script)
     {
         string o = MainForm.RunPowerShell(script) ?? "";

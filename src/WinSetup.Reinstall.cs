@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using System.Text.RegularExpressions;
 
 namespace EasyWin
 {
@@ -45,8 +44,8 @@ try {
     {
         UnlockJob();
         string s = NormalizeDrive(stagingDrive), from = NormalizeDrive(fromDrive);
-        string[] v = Regex.Match(Ps(VolumesScript.Replace("__S__", s.Substring(0, 1)).Replace("__F__", from.Substring(0, 1))),
-                                 @"OK\|(.*)").Groups[1].Value.Trim().Split('|');
+        string[] v = (MainForm.RunPsResult(VolumesScript.Replace("__S__", s.Substring(0, 1)).Replace("__F__", from.Substring(0, 1))) ?? "")
+            .Split('|');
         string o = Ps(UninstallForm.BuildDeletePartitionScript(v[0], v.Length > 1 ? v[1] : ""));
         if (o.Contains("EXT|fail|"))
             throw new WinSetupException("disk", "Đã xoá ổ tạm " + s + " nhưng chưa trả được dung lượng cho ổ " + from +

@@ -476,7 +476,7 @@ namespace EasyWin
             return true;
         }
 
-        static string RunPsResult(string script)
+        internal static string RunPsResult(string script)
         {
             string ok = null;
             string err = null;
