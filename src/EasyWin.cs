@@ -207,7 +207,10 @@ namespace EasyWin
                     FormatSize(sizeBytes), p.Letter, target);
             sb.Append("• Quá trình có thể mất vài phút. KHÔNG tắt máy hoặc rút điện trong lúc thực hiện.\n");
             sb.Append("• Nên sao lưu dữ liệu quan trọng trước khi thay đổi ổ đĩa.\n");
-            if (SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Offline)
+            PowerLineStatus power = PowerLineStatus.Unknown;
+            try { power = SystemInformation.PowerStatus.PowerLineStatus; }
+            catch (NotImplementedException) { }     // nen tang khong cho biet nguon dien (Mono)
+            if (power == PowerLineStatus.Offline)
                 sb.Append("• Máy đang chạy bằng pin: hãy cắm sạc trước khi tiếp tục.\n");
             sb.Append("\nBạn có muốn tiếp tục không?");
 

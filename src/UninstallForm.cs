@@ -47,7 +47,8 @@ public class UninstallForm : Form
         installDir = ReadInstallDir();
         UpdateUi();
 
-        ThreadPool.QueueUserWorkItem(delegate
+        // Ket qua tra ve qua BeginInvoke: chi bat dau khi cua so da co handle.
+        Load += delegate { ThreadPool.QueueUserWorkItem(delegate
         {
             List<WinPePart> found = FindCreatedPartitions();
             try
@@ -60,7 +61,7 @@ public class UninstallForm : Form
                 });
             }
             catch { }
-        });
+        }); };
     }
 
     void InitializeComponent()

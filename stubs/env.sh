@@ -1,9 +1,11 @@
 # Sourced (`source stubs/env.sh`): stands in for the Windows host around EasyWin on this Linux machine.
-# Puts stubs/bin (powershell.exe, bcdedit.exe) first on PATH, points the stand-ins at their state files,
-# sets SystemDrive, and starts (if not running) a local nginx that stands in for Microsoft's download server.
+# Puts stubs/bin (powershell.exe, bcdedit.exe) first on PATH and .state/lib (user32) on LD_LIBRARY_PATH, points
+# the stand-ins at their state files, sets SystemDrive, and starts (if not running) a local nginx that stands in
+# for Microsoft's download server.
 _ew_root=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
 bash "$_ew_root/stubs/setup.sh" || return 1
 export PATH="$_ew_root/stubs/bin:$PATH"
+export LD_LIBRARY_PATH="$_ew_root/.state/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export EASYWIN_DISKS=${EASYWIN_DISKS:-$_ew_root/.state/disks.json}
 export EASYWIN_BCD=${EASYWIN_BCD:-$_ew_root/.state/bcd.json}
 export SystemDrive=C:

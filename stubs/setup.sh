@@ -1,11 +1,11 @@
 #!/bin/bash
 # Stands in for the Windows host's own software and for Microsoft's download server: installs what the
-# stand-ins need (Debian packages, PowerShell 7.6.10 as a dotnet tool in .tools/) and builds in .state/www
-# a products.xml listing a small real ESD (editions Professional and Core) per language for this machine's
-# architecture. Idempotent, quick when already done.
+# stand-ins need (Debian packages, PowerShell 7.6.10 as a dotnet tool in .tools/), builds the user32 stand-in
+# (stubs/user32.c) into .state/lib, and builds in .state/www a products.xml listing a small real ESD (editions
+# Professional and Core) per language for this machine's architecture. Idempotent, quick when already done.
 set -e
 root=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
-pkgs="mono-devel libgdiplus xvfb xauth nginx-light wimtools python3 p7zip-full"
+pkgs="mono-devel libgdiplus xvfb xauth nginx-light wimtools python3 gcc"
 www=$root/.state/www
 
 if [ "$(dpkg-query -W -f='${Status}\n' $pkgs 2>/dev/null | grep -c '^install ok installed$')" != "$(echo $pkgs | wc -w)" ]; then
@@ -13,6 +13,7 @@ if [ "$(dpkg-query -W -f='${Status}\n' $pkgs 2>/dev/null | grep -c '^install ok 
   apt-get install -y $pkgs || { apt-get update && apt-get install -y $pkgs; }
 fi
 [ -x "$root/.tools/pwsh" ] || dotnet tool install PowerShell --version 7.6.10 --tool-path "$root/.tools"
+[ -f "$root/.state/lib/libuser32.so" ] || { mkdir -p "$root/.state/lib" && gcc -shared -fPIC -o "$root/.state/lib/libuser32.so" "$root/stubs/user32.c"; }
 [ -f "$www/products.xml" ] && exit 0
 
 # One fixed port per checkout, so that several checkouts on one machine each have their own server.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -68,7 +69,9 @@ namespace EasyWin.Tests
                 Click(app);
                 Assert.True(app.Checked);
                 Assert.False(boot.Checked);
-                // No WinPE partition made by EasyWin: that card is off and ignores clicks.
+                // No WinPE partition made by EasyWin: once the search ends, that card says so, is off and ignores clicks.
+                for (int i = 0; i < 500 && part.Description.StartsWith("Đang tìm"); i++) { Thread.Sleep(20); Application.DoEvents(); }
+                Assert.Equal("Không có ổ WinPE do EasyWin tạo. Ổ có sẵn từ trước không bị đụng tới.", part.Description);
                 Assert.False(part.Enabled);
                 Click(part);
                 Assert.False(part.Checked);
