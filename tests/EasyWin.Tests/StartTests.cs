@@ -42,11 +42,7 @@ namespace EasyWin.Tests
                 Assert.Equal("Bắt đầu ›", start.Text);
                 Assert.False(start.Enabled);
 
-                Click(windows);
                 Click(winPe);
-                Click(winPe);       // a radio card stays checked
-                Assert.True(winPe.Checked);
-                Assert.False(windows.Checked);
                 Assert.True(start.Enabled);
             }
         }

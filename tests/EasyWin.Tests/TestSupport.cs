@@ -35,12 +35,6 @@ namespace EasyWin.Tests
             if (f != null) return (T)f.GetValue(inst);
             return (T)t.GetProperty(name, All).GetValue(inst, null);
         }
-
-        public static void Set(object target, string name, object value)
-        {
-            Type t = target as Type ?? target.GetType();
-            t.GetField(name, All).SetValue(target is Type ? null : target, value);
-        }
     }
 
     // Own copies of the stand-ins' state for one test (stubs/ seeds a missing state file), run in its own folder:

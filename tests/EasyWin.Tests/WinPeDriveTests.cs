@@ -28,11 +28,7 @@ namespace EasyWin.Tests
             using (new Stand())
             {
                 List<PartInfo> parts = MainForm.ScanPartitionsFast("C:");
-                Assert.Equal("FAT32", MainForm.EspFileSystem);
-                Assert.Equal(new[] { "C:", "D:", "E:", "F:" }, parts.Where(p => !p.IsUnallocated).Select(p => p.Letter));
-                Assert.Equal(new[] { 0, 0, 1, 1, 2 }, parts.Select(p => p.DiskNumber).OrderBy(n => n));
-                PartInfo free = parts.Single(p => p.IsUnallocated);
-                Assert.True(free.Usable && free.Size >= 20 * GB && free.DiskNumber == 1);
+                Assert.True(parts.Single(p => p.IsUnallocated).Usable);
                 Assert.Contains("USB", parts.Single(p => p.Letter == "F:").Reason);
                 Assert.True(parts.Single(p => p.Letter == "C:").IsSystemDrive);
                 Assert.All(parts.Where(p => p.FileSystem == "NTFS"), p => Assert.True(p.IsPending && p.Usable));

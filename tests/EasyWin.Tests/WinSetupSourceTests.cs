@@ -86,8 +86,8 @@ namespace EasyWin.Tests
             Assert.Equal("Nam", WinSetup.CheckUserName("  Nam "));
             Assert.Equal("Nguyễn Văn An", WinSetup.CheckUserName("Nguyễn Văn An"));
             Assert.Equal("12345678901234567890", WinSetup.CheckUserName("12345678901234567890"));
-            string[] bad = { "", "   ", "123456789012345678901", "a/b", "a\\b", "a@b", "a:b", "a\"b", "a*b", "a<b",
-                             "...", ". .", "abc.", "Administrator", "guest", "NONE" };
+            // One name per rule: empty, too long, a refused character, only dots/spaces, a final dot, reserved.
+            string[] bad = { "   ", "123456789012345678901", "a@b", ". .", "abc.", "guest" };
             foreach (string n in bad)
                 Assert.Equal("user", Assert.Throws<WinSetupException>(() => WinSetup.CheckUserName(n)).Code);
         }

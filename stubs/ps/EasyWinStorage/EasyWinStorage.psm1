@@ -1,5 +1,6 @@
 # Stands in for Windows' Storage module (Get-Disk, Get-Partition, New-Partition, Resize-Partition,
-# Mount-DiskImage ...) and for Get-CimInstance of the licensing classes, on this Linux machine.
+# Mount-DiskImage ...) and for Get-CimInstance of the licensing classes, on this Linux machine: only the parameters
+# and output properties that EasyWin's scripts use.
 # The disk layout lives in the JSON file $env:EASYWIN_DISKS (seeded from stubs/disks.json when missing).
 
 $MB = [uint64]1MB
@@ -33,38 +34,27 @@ function Gaps($d) {
 
 function DiskOf($s, $n) { $s.Disks | Where-Object { $_.Number -eq $n } }
 function Letter($l) { if ($l) { [char]"$l".ToUpper() } else { [char]0 } }
-function VolPath($g) { "\\?\Volume$g\" }
 
 function PartObj($d, $p) {
     $paths = @()
     if ($p.DriveLetter) { $paths += "$($p.DriveLetter):\" }
-    if ($p.Type -ne 'Reserved') { $paths += VolPath $p.Guid }
+    if ($p.Type -ne 'Reserved') { $paths += "\\?\Volume$($p.Guid)\" }
     [pscustomobject]@{
         DiskNumber = [uint32]$d.Number; PartitionNumber = [uint32]$p.PartitionNumber
         Offset = [uint64]$p.Offset; Size = [uint64]$p.Size; DriveLetter = Letter $p.DriveLetter
         GptType = $p.GptType; Type = $p.Type; AccessPaths = $paths; ObjectId = $p.Guid
-        NoDefaultDriveLetter = [bool]$p.NoDefaultDriveLetter
     }
 }
 
 function VolObj($d, $p) {
     [pscustomobject]@{
         DriveLetter = $(if ($p.DriveLetter) { Letter $p.DriveLetter } else { $null })
-        FileSystem = $p.FileSystem; FileSystemLabel = $p.Label; Size = [uint64]$p.Size
-        SizeRemaining = [uint64]$p.Size - [uint64]$p.Used
-        DriveType = $(if ($d.BusType -eq 'USB') { 'Removable' } else { 'Fixed' })
-        Path = VolPath $p.Guid; UniqueId = VolPath $p.Guid; ObjectId = $p.Guid
+        FileSystem = $p.FileSystem; FileSystemLabel = $p.Label; SizeRemaining = [uint64]$p.Size - [uint64]$p.Used
+        DriveType = $(if ($d.BusType -eq 'USB') { 'Removable' } else { 'Fixed' }); ObjectId = $p.Guid
     }
 }
 
-function ImageVol($i) {
-    [pscustomobject]@{
-        DriveLetter = Letter $i.DriveLetter; FileSystem = 'UDF'; DriveType = 'CD-ROM'
-        FileSystemLabel = [IO.Path]::GetFileNameWithoutExtension($i.ImagePath).ToUpper()
-        Size = [uint64](Get-Item -LiteralPath $i.ImagePath).Length; SizeRemaining = [uint64]0
-        Path = VolPath $i.Guid; UniqueId = VolPath $i.Guid; ObjectId = $i.Guid
-    }
-}
+function ImageVol($i) { [pscustomobject]@{ DriveLetter = Letter $i.DriveLetter; DriveType = 'CD-ROM' } }
 
 # Every partition of the state as @(disk, partition) pairs.
 function AllParts($s) { foreach ($d in $s.Disks) { foreach ($p in $d.Partitions) { , @($d, $p) } } }
@@ -92,7 +82,7 @@ function Get-Disk {
         if ($null -ne $Number -and $Number -notcontains $d.Number) { continue }
         $free = [uint64](@(Gaps $d | ForEach-Object { $_[1] - $_[0] }) + 0 | Measure-Object -Maximum).Maximum
         [pscustomobject]@{
-            Number = [uint32]$d.Number; FriendlyName = $d.FriendlyName; Size = [uint64]$d.Size
+            Number = [uint32]$d.Number; Size = [uint64]$d.Size
             PartitionStyle = $d.PartitionStyle; BusType = $d.BusType; IsOffline = [bool]$d.IsOffline
             IsReadOnly = [bool]$d.IsReadOnly; LargestFreeExtent = $free
         }
@@ -102,7 +92,7 @@ function Get-Disk {
 function Get-PhysicalDisk {
     [CmdletBinding()] param()
     foreach ($d in (Load).Disks) {
-        [pscustomobject]@{ DeviceId = "$($d.Number)"; FriendlyName = $d.FriendlyName; MediaType = $d.MediaType; BusType = $d.BusType; Size = [uint64]$d.Size }
+        [pscustomobject]@{ DeviceId = "$($d.Number)"; MediaType = $d.MediaType; BusType = $d.BusType }
     }
 }
 
@@ -138,7 +128,6 @@ function Get-Volume {
             (-not $DriveLetter -or $want -contains "$($_[1].DriveLetter)") -and (-not $Partition -or $Partition.ObjectId -eq $_[1].Guid)
         } | ForEach-Object { VolObj $_[0] $_[1] })
         if (-not $DriveLetter -and -not $Partition) { $found += @($s.Images | ForEach-Object { ImageVol $_ }) }
-        elseif ($DriveLetter) { $found += @($s.Images | Where-Object { $want -contains "$($_.DriveLetter)" } | ForEach-Object { ImageVol $_ }) }
         if (-not $found -and ($DriveLetter -or $Partition)) { Write-Error "No MSFT_Volume objects found with the given property values."; return }
         $found
     }
@@ -188,36 +177,30 @@ function Change($id, $dn, $pn, $letter, $do) {
 }
 
 function Format-Volume {
-    [CmdletBinding(SupportsShouldProcess)] param([Parameter(ValueFromPipeline)]$InputObject, $Partition, [string]$DriveLetter,
+    [CmdletBinding(SupportsShouldProcess)] param([Parameter(ValueFromPipeline)]$InputObject, [string]$DriveLetter,
         [string]$FileSystem = 'NTFS', [string]$NewFileSystemLabel = '', [switch]$Force)
     process {
-        Change "$($InputObject.ObjectId)$($Partition.ObjectId)" $null $null $DriveLetter.ToUpper() {
+        Change $InputObject.ObjectId $null $null $DriveLetter.ToUpper() {
             param($s, $d, $p)
             $p.FileSystem = $FileSystem.ToUpper(); $p.Label = $NewFileSystemLabel; $p.Used = [math]::Min([uint64]$p.Size, 16 * $MB)
-            VolObj $d $p
         }
     }
 }
 
 function Add-PartitionAccessPath {
-    [CmdletBinding()] param([Parameter(ValueFromPipeline)]$InputObject, [uint32]$DiskNumber, [uint32]$PartitionNumber,
-        [string]$AccessPath, [switch]$AssignDriveLetter)
+    [CmdletBinding()] param([Parameter(ValueFromPipeline)]$InputObject, [switch]$AssignDriveLetter)
     process {
-        Change $InputObject.ObjectId $DiskNumber $PartitionNumber '' {
+        Change $InputObject.ObjectId $null $null '' {
             param($s, $d, $p)
-            $l = $(if ($AssignDriveLetter) { FreeLetter $s } else { $AccessPath.Substring(0, 1).ToUpper() })
-            if ($p.DriveLetter -or @(AllParts $s | Where-Object { "$($_[1].DriveLetter)" -eq $l }).Count) {
-                Write-Error 'The requested access path is already in use.'
-            } else { $p.DriveLetter = $l }
+            if ($p.DriveLetter) { Write-Error 'The requested access path is already in use.' } else { $p.DriveLetter = FreeLetter $s }
         }
     }
 }
 
 function Remove-PartitionAccessPath {
-    [CmdletBinding()] param([Parameter(ValueFromPipeline)]$InputObject, [uint32]$DiskNumber, [uint32]$PartitionNumber,
-        [string]$DriveLetter, [string]$AccessPath)
+    [CmdletBinding()] param([Parameter(ValueFromPipeline)]$InputObject, [string]$AccessPath)
     process {
-        Change $InputObject.ObjectId $DiskNumber $PartitionNumber $DriveLetter.ToUpper() {
+        Change $InputObject.ObjectId $null $null '' {
             param($s, $d, $p)
             if ($p.DriveLetter -and $AccessPath.TrimEnd('\') -eq "$($p.DriveLetter):") { $p.DriveLetter = '' }
             else { Write-Error 'The access path is not valid.' }
@@ -226,10 +209,9 @@ function Remove-PartitionAccessPath {
 }
 
 function Set-Partition {
-    [CmdletBinding()] param([Parameter(ValueFromPipeline)]$InputObject, [uint32]$DiskNumber, [uint32]$PartitionNumber,
-        [string]$DriveLetter, [bool]$NoDefaultDriveLetter)
+    [CmdletBinding()] param([Parameter(ValueFromPipeline)]$InputObject, [bool]$NoDefaultDriveLetter)
     process {
-        Change $InputObject.ObjectId $DiskNumber $PartitionNumber $DriveLetter.ToUpper() {
+        Change $InputObject.ObjectId $null $null '' {
             param($s, $d, $p)
             $p | Add-Member NoDefaultDriveLetter $NoDefaultDriveLetter -Force
         }
@@ -245,13 +227,10 @@ function Resize-Partition {
 }
 
 function Remove-Partition {
-    [CmdletBinding(SupportsShouldProcess)] param([Parameter(ValueFromPipeline)]$InputObject, [uint32]$DiskNumber,
-        [uint32]$PartitionNumber, [string]$DriveLetter)
-    process {
-        Change $InputObject.ObjectId $DiskNumber $PartitionNumber $DriveLetter.ToUpper() {
-            param($s, $d, $p)
-            $d.Partitions = @($d.Partitions | Where-Object { $_.Guid -ne $p.Guid })
-        }
+    [CmdletBinding(SupportsShouldProcess)] param([uint32]$DiskNumber, [uint32]$PartitionNumber)
+    Change $null $DiskNumber $PartitionNumber '' {
+        param($s, $d, $p)
+        $d.Partitions = @($d.Partitions | Where-Object { $_.Guid -ne $p.Guid })
     }
 }
 
@@ -264,10 +243,7 @@ function Get-DiskImage {
     [CmdletBinding()] param([Parameter(Position = 0)][string]$ImagePath)
     if (-not (Test-Path -LiteralPath $ImagePath -PathType Leaf)) { Write-Error 'The system cannot find the file specified.'; return }
     $i = (Load).Images | Where-Object { $_.ImagePath -eq $ImagePath }
-    [pscustomobject]@{
-        ImagePath = $ImagePath; Attached = [bool]$i; Size = [uint64](Get-Item -LiteralPath $ImagePath).Length
-        StorageType = 1; DevicePath = $(if ($i) { '\\.\CDROM0' } else { $null })
-    }
+    [pscustomobject]@{ ImagePath = $ImagePath; Attached = [bool]$i }
 }
 
 function Mount-DiskImage {
@@ -276,25 +252,24 @@ function Mount-DiskImage {
     if (-not $img) { return }
     if ($img.Attached) { Write-Error 'The process cannot access the file because it is being used by another process.'; return }
     $s = Load
-    $s.Images = @($s.Images) + [pscustomobject]@{ ImagePath = $ImagePath; DriveLetter = FreeLetter $s; Guid = "{$([guid]::NewGuid())}" }
+    $s.Images = @($s.Images) + [pscustomobject]@{ ImagePath = $ImagePath; DriveLetter = FreeLetter $s }
     Save $s
     if ($PassThru) { Get-DiskImage -ImagePath $ImagePath }
 }
 
 function Dismount-DiskImage {
-    [CmdletBinding()] param([Parameter(Position = 0)][string]$ImagePath, [switch]$PassThru)
+    [CmdletBinding()] param([Parameter(Position = 0)][string]$ImagePath)
     $s = Load
     $s.Images = @($s.Images | Where-Object { $_.ImagePath -ne $ImagePath })
     Save $s
-    if ($PassThru) { Get-DiskImage -ImagePath $ImagePath }
 }
 
 # Licensing: no Windows product is activated and the firmware holds no OEM key. A stand-in never grants a licence.
 function Get-CimInstance {
-    [CmdletBinding()] param([Parameter(Position = 0)][string]$ClassName, [string]$Filter, [string]$Namespace)
+    [CmdletBinding()] param([Parameter(Position = 0)][string]$ClassName, [string]$Filter)
     switch ($ClassName) {
         'SoftwareLicensingProduct' { }
-        'SoftwareLicensingService' { [pscustomobject]@{ OA3xOriginalProductKey = ''; OA3xOriginalProductKeyDescription = '' } }
+        'SoftwareLicensingService' { [pscustomobject]@{ OA3xOriginalProductKeyDescription = '' } }
         default { Write-Error "Invalid class '$ClassName'" }
     }
 }
