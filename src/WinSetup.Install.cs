@@ -80,6 +80,7 @@ try {
             Match dev = Regex.Match(b.Text, @"(?im)^device\s+(unknown|partition=([a-z]:))\s*$");
             Match path = Regex.Match(b.Text, @"(?im)^path\s+(.+?)\s*$");
             if (!dev.Success) continue;                                  // ramdisk, ổ không ký tự...
+            if (dev.Groups[2].Success && !Directory.Exists(dev.Groups[2].Value + "\\")) continue;   // ổ khoá (BitLocker): không đọc được, để nguyên
             bool gone = !dev.Groups[2].Success                           // "unknown": phân vùng đã mất
                         || (path.Success && !File.Exists(dev.Groups[2].Value + path.Groups[1].Value));
             if (!gone) continue;

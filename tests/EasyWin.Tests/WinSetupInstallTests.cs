@@ -87,16 +87,24 @@ namespace EasyWin.Tests
         {
             using (new Stand())
             {
-                string gone = MainForm.ExtractGuid(MainForm.Bcd("/create /d \"Windows 10\" /application osloader", true));
-                foreach (string e in new[] { "device partition=G:", "osdevice partition=G:", "path \\Windows\\system32\\winload.efi" })
-                    MainForm.Bcd("/set " + gone + " " + e, true);
+                // G: is readable but holds no loader; H: can't be read at all (locked by BitLocker); the third one's partition is gone.
+                Directory.CreateDirectory("G:\\");
+                var entries = new Dictionary<string, string>();
+                foreach (string dev in new[] { "partition=G:", "partition=H:", "unknown" })
+                {
+                    string id = entries[dev] = MainForm.ExtractGuid(MainForm.Bcd("/create /d \"Windows 10\" /application osloader", true));
+                    foreach (string e in new[] { "device " + dev, "osdevice " + dev, "path \\Windows\\system32\\winload.efi" })
+                        MainForm.Bcd("/set " + id + " " + e, true);
+                }
                 string pe = MainForm.ExtractGuid(MainForm.Bcd("/create /d \"WinPE\" /application osloader", true));
                 MainForm.Bcd("/set " + pe + " device \"ramdisk=[G:]\\SSTR\\pe.wim,{7619dcc8-fafe-11d9-b411-000476eba25f}\"", true);
                 MainForm.Bcd("/set " + pe + " path \\windows\\system32\\boot\\winload.efi", true);
 
-                Assert.Equal(1, WinSetup.CleanBrokenWindowsEntries());
+                Assert.Equal(2, WinSetup.CleanBrokenWindowsEntries());
                 string all = MainForm.Bcd("/enum all /v", false);
-                Assert.DoesNotContain(gone, all);
+                Assert.DoesNotContain(entries["partition=G:"], all);
+                Assert.DoesNotContain(entries["unknown"], all);
+                Assert.Contains(entries["partition=H:"], all);
                 Assert.Contains(pe, all);
                 Assert.Single(MainForm.EnumBcd("/enum {current}"));
             }
