@@ -17,6 +17,7 @@ _ew_port=${EASYWIN_HTTP##*:}
 if ! (exec 3<>"/dev/tcp/127.0.0.1/$_ew_port") 2>/dev/null; then
   mkdir -p "$_ew_root/.state/nginx"
   cat > "$_ew_root/.state/nginx.conf" <<CONF
+user $(id -un);
 pid $_ew_root/.state/nginx.pid;
 error_log $_ew_root/.state/nginx/error.log;
 events {}
