@@ -5,8 +5,8 @@
 root=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
 source "$root/stubs/env.sh" || exit 1
 [ -f "$root/src/bin/Debug/net48/EasyWin.exe" ] || dotnet build "$root/EasyWin.slnx" || exit 1
-# The port is this checkout's own, as nginx's is: a proxy already answering there serves this folder.
-port=$((19080 + $(printf %s "$root" | cksum | cut -d' ' -f1) % 900))
+# The port is this checkout's own (nginx's + 1000): a proxy already answering there serves this folder.
+port=$((${EASYWIN_HTTP##*:} + 1000))
 if ! (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; then
   nohup python3 "$root/stubs/pe-sites.py" "$root/.state/pe" $port </dev/null >>"$root/.state/pe-sites.log" 2>&1 &
   echo $! > "$root/.state/pe-sites.pid"

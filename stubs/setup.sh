@@ -35,6 +35,7 @@ if [ ! -d "$root/.state/pe" ]; then
   (cd "$pe" && 7zz a -tzip -mx0 -mem=AES256 -pstrelec "$name.zip" "$name.iso" >/dev/null)
   mv "$pe/$name.zip" "$drain/Ew1nStr3?download"
   zip=$drain/Ew1nStr3?download iso=$hbcd/files/HBCD_PE_x64.iso
+  isoSize=$(stat -c %s "$iso")
   cat > "$list/index.html" <<HTML
 <html><body><h1>WinPE 10-8 Sergei Strelec (English)</h1>
 <a href="https://sergeistrelec.name/winpe-10-8-sergei-strelec-english/1240-winpe-10-8-sergei-strelec-x64-20250106-english-version.html">WinPE 10-8 Sergei Strelec (x64) 2025.01.06 English version</a>
@@ -53,7 +54,7 @@ HTML
   cat > "$hbcd/download/index.html" <<HTML
 <html><body><h2>Hiren's BootCD PE x64 (v1.0.8)</h2>
 <a href="https://www.hirensbootcd.org/files/HBCD_PE_x64.iso">HBCD_PE_x64.iso</a>
-<p>Filesize $(($(stat -c %s "$iso") / 1048576)) MB ($(stat -c %s "$iso") bytes)</p>
+<p>Filesize $((isoSize / 1048576)) MB ($isoSize bytes)</p>
 <p>SHA-256 $(sha256sum "$iso" | cut -d' ' -f1)</p>
 </body></html>
 HTML
