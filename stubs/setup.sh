@@ -64,6 +64,7 @@ HTML
   printf 'subjectAltName=DNS:sergeistrelec.name,DNS:pixeldrain.com,DNS:www.hirensbootcd.org\nextendedKeyUsage=serverAuth\n' > "$pe/ext"
   openssl x509 -req -in "$pe/site.csr" -CA "$pe/tls/ca.pem" -CAkey "$pe/tls/ca.key" -CAcreateserial -days 825 \
     -extfile "$pe/ext" -out "$pe/tls/site.pem" 2>/dev/null
+  rm -rf "$root/.state/config"  # this CA alone: syncing a new CA of the same name over an old one empties the BTLS store
   XDG_CONFIG_HOME=$root/.state/config cert-sync --quiet --user "$pe/tls/ca.pem" >/dev/null
   rm -rf "$pe/img" "$pe/iso" "$pe/hbcd" "$pe/$name.iso" "$pe/site.csr" "$pe/ext"
   mv "$pe" "$root/.state/pe"
