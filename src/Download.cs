@@ -281,7 +281,7 @@ namespace EasyWin {
                 d.pFile = pFi;
                 return WinVerifyTrust(new IntPtr(-1), GenericVerifyV2, d) == 0;
             } catch { return false; }
-            finally { Marshal.FreeHGlobal(pFi); }
+            finally { Marshal.DestroyStructure(pFi, typeof(WintrustFileInfo)); Marshal.FreeHGlobal(pFi); }
         }
 
         #endregion

@@ -108,10 +108,11 @@ namespace EasyWin
 
             pnlWinWarn = new GlassPanel { Card = true, Tint = Color.FromArgb(253, 232, 230), FillAlpha = 215, Border = Color.FromArgb(240, 190, 185) };
             pnlWinWarn.Size = new Size(564, 88);
+            Font fWarn = new Font("Segoe MDL2 Assets", 16f);
             pnlWinWarn.Paint += delegate (object s, PaintEventArgs e)
             {
                 TextRenderer.DrawText(e.Graphics, "\uE7BA",
-                    new Font("Segoe MDL2 Assets", 16f), new Point(14, 13), TextErr);
+                    fWarn, new Point(14, 13), TextErr);
             };
             lblWinWarnTitle = new Label();
             lblWinWarnTitle.Font = new Font("Segoe UI", 10f, FontStyle.Bold);

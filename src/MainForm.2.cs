@@ -520,7 +520,11 @@ namespace EasyWin
                     }
                     WinSetup.CancelReinstall(job.StagingDrive, null);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    if (job.Result == null && job.Armed)
+                        MessageBox.Show("Không huỷ hết được lịch cài lại Windows: " + ex.Message, "Cài lại Windows", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                }
             }
         }
 

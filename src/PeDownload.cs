@@ -64,6 +64,7 @@ namespace EasyWin
                 {
                     last = ex;
                     HttpWebResponse er = ex.Response as HttpWebResponse;
+                    if (er != null) er.GetResponseStream().Close();   // trả kết nối cho lần thử sau
                     if (er != null && (er.StatusCode == HttpStatusCode.NotFound || er.StatusCode == HttpStatusCode.Forbidden))
                         break;
                     Thread.Sleep(1000);
@@ -231,6 +232,7 @@ namespace EasyWin
                     last = we;
                     HttpWebResponse er = we.Response as HttpWebResponse;
                     if (er != null && rel.Kind == PeKind.Strelec && LooksLikeCaptcha(er)) throw CaptchaError();
+                    if (er != null) er.GetResponseStream().Close();   // trả kết nối cho lần thử sau
                     if (er != null && er.StatusCode == HttpStatusCode.NotFound)
                         throw new WinSetupException("pe-source", "Tệp " + rel.Name + " trên máy chủ đã bị gỡ.");
                     Thread.Sleep(800);
@@ -440,6 +442,7 @@ namespace EasyWin
                         if (er != null)
                         {
                             if (rel.Kind == PeKind.Strelec && LooksLikeCaptcha(er)) throw CaptchaError();
+                            er.GetResponseStream().Close();   // trả kết nối cho lần thử sau
                             if (er.StatusCode == HttpStatusCode.NotFound)
                                 throw new WinSetupException("pe-source", "Tệp " + rel.Name + " trên máy chủ đã bị gỡ. Hãy chọn nguồn khác hoặc tự tải ở " + rel.PageUrl + ".");
                         }
@@ -467,7 +470,7 @@ namespace EasyWin
                                 if (WinDownload.CancelRequested) throw new OperationCanceledException();
                                 fs.Write(buf, 0, n);
                                 have += n;
-                                if (have > total) throw new IOException("Tệp lớn hơn dự kiến.");
+                                if (have > total) throw new WinSetupException("pe-source", "Tệp " + rel.Name + " trên máy chủ lớn hơn dự kiến. Hãy thử lại sau.");
                                 double now = sw.Elapsed.TotalSeconds;
                                 if (now - lastReport >= 0.5)
                                 {

@@ -31,7 +31,7 @@ try {
 
         progress.ReportProgress(3, "Đang bung " + plan.Image.Title + " vào ổ " + t + " (mất 10-30 phút, KHÔNG tắt máy)...");
         string swm = plan.Source.IsSplit
-            ? " /SWMFile:\"" + Path.Combine(Path.GetDirectoryName(plan.Source.ImagePath), Path.GetFileNameWithoutExtension(plan.Source.ImagePath) + "*.swm") + "\""
+            ? " /SWMFile:\"" + Path.Combine(Path.GetDirectoryName(plan.Source.ImagePath), WinSource.SplitBase(plan.Source.ImagePath) + "*.swm") + "\""
             : "";
         Dism("/Apply-Image /ImageFile:\"" + plan.Source.ImagePath + "\"" + swm + " /Index:" + plan.Image.Index + " /ApplyDir:" + t + "\\",
              progress, 3, 80, "Đang bung bộ cài");

@@ -284,7 +284,7 @@ try {
     {
         string dp = "\"%TEMP%\\easywin_dp.txt\"";
         string img = "/ImageFile:\"%F%\\" + image + "\"" +
-                     (image.EndsWith(".swm", StringComparison.OrdinalIgnoreCase) ? " /SWMFile:\"%F%\\" + Path.GetFileNameWithoutExtension(image) + "*.swm\"" : "") +
+                     (image.EndsWith(".swm", StringComparison.OrdinalIgnoreCase) ? " /SWMFile:\"%F%\\" + WinSource.SplitBase(image) + "*.swm\"" : "") +
                      " /Index:" + plan.Image.Index;
         StringBuilder sb = new StringBuilder();
         sb.AppendLine("@echo off");

@@ -43,6 +43,7 @@ namespace EasyWin {
             }
             if (!choiceTouched) {
                 if (existingWinPeDrive != null) rbUseExisting.Checked = true; else rbCreateNew.Checked = true;
+                choiceTouched = false;   // chọn sẵn bằng code, người dùng chưa chọn
             }
             rbCreateNew.Invalidate();
             rbUseExisting.Invalidate();

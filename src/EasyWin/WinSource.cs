@@ -35,10 +35,15 @@ namespace EasyWin
             if (ImagePath == null) return f;
             if (!IsSplit) { f.Add(ImagePath); return f; }
             string dir = Path.GetDirectoryName(ImagePath);
-            string baseName = Path.GetFileNameWithoutExtension(ImagePath);
-            foreach (var x in Directory.GetFiles(dir, baseName + "*.swm")) f.Add(x);
+            foreach (var x in Directory.GetFiles(dir, SplitBase(ImagePath) + "*.swm")) f.Add(x);
             f.Sort(StringComparer.OrdinalIgnoreCase);
             return f;
+        }
+
+        /// "install" for install.swm and for install1.swm: the parts share it, DISM's /SWMFile pattern takes it.
+        public static string SplitBase(string part)
+        {
+            return Path.GetFileNameWithoutExtension(part).TrimEnd('0', '1', '2', '3', '4', '5', '6', '7', '8', '9');
         }
 
         public long ImageFilesBytes()

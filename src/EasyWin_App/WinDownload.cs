@@ -314,7 +314,7 @@ namespace EasyWin
                             {
                                 if (CancelRequested) { throw new OperationCanceledException(); }
                                 fs.Write(buf, 0, n); have += n;
-                                if (have > it.Size) { throw new IOException("Tệp lớn hơn dự kiến."); }
+                                if (have > it.Size) { throw new WinSetupException("download", "Bộ cài trên máy chủ lớn hơn dự kiến. Chưa có gì trên máy bị thay đổi. Hãy thử lại sau."); }
                                 double now = sw.Elapsed.TotalSeconds;
                                 if (now - lastThrottle >= 0.5)
                                 {

@@ -81,5 +81,21 @@ namespace EasyWin.Tests
             Assert.True(full.IndexOf("bcdboot") < full.IndexOf("delete volume"));
             Assert.Contains("bcdedit /delete {e} /f", full);
         }
+
+        // A split image whose first part is install1.swm: every part is staged and DISM is given all of them.
+        [Fact]
+        public void SplitImageWithNumberedFirstPartKeepsEveryPart()
+        {
+            using (var st = new Stand())
+            {
+                foreach (string n in new[] { "install1.swm", "install2.swm", "install3.swm" })
+                    File.WriteAllText(Path.Combine(st.Dir, n), "part");
+                var src = new WinSource { ImagePath = Path.Combine(st.Dir, "install1.swm"), IsSplit = true };
+                Assert.Equal(new[] { "install1.swm", "install2.swm", "install3.swm" }, src.ImageFiles().Select(Path.GetFileName));
+                Assert.Equal(12, src.ImageFilesBytes());
+                var plan = new WinReinstallPlan { JobId = "job1", Image = new WinImage { Index = 1 } };
+                Assert.Contains("/SWMFile:\"%F%\\install*.swm\"", WinSetup.BuildPromoteScript(plan, "install1.swm", "{e}", "{d}"));
+            }
+        }
     }
 }
