@@ -118,7 +118,7 @@ namespace EasyWin
         {
             partPreselect = preselect;
             SetPartitionMode(true, rbWinOther.Checked);
-            ShowPage(2);
+            ShowPage(PgPartition);
             StartPartitionScan();
         }
 
@@ -133,7 +133,7 @@ namespace EasyWin
                 lblPartSub.Text = "Chọn một ổ còn trống. Dữ liệu trên ổ được giữ nguyên.";
                 lblPartSize.Text = "Dung lượng ổ WinPE:";
                 lblPartSizeNote.Text = "GB  (10 GB là đủ cho hầu hết bản WinPE)";
-                numNewSize.Value = 10;
+                numNewSize.Value = DefaultWinPeGb;
             }
             else if (target)
             {
@@ -325,7 +325,7 @@ namespace EasyWin
                 else plan.StagingDrive = drv.Letter;
                 plan.KeepDrivers = chkWinDrivers.Checked;
                 plan.Setup = setup;
-                winRunKind = 2;
+                winRunKind = WinRunStage;
                 BeginRun(false, plan, "Đang chuẩn bị cài lại Windows...");
             }
             else
@@ -342,7 +342,7 @@ namespace EasyWin
                 plan.Source = winSource; plan.Image = img; plan.TargetDrive = drv.Letter;
                 plan.Setup = setup;
                 plan.BootName = img.Title + " (moi)";
-                winRunKind = 1;
+                winRunKind = WinRunInstall;
                 BeginRun(false, (object)plan, "Đang cài Windows...");
             }
         }
@@ -443,7 +443,7 @@ namespace EasyWin
         // Da chuan bi xong nhung chua khoi dong lai: bo cai tam dang chiem dung luong.
         private bool WinStagedWaiting
         {
-            get { return winBranch && winStagedPlan != null && !winArmed && !runFailed && !runIsPrepare && winRunKind == 2; }
+            get { return winBranch && winStagedPlan != null && !winArmed && !runFailed && !runIsPrepare && winRunKind == WinRunStage; }
         }
 
         private void WinRebootClicked()
@@ -451,7 +451,7 @@ namespace EasyWin
             try
             {
                 UseWaitCursor = true;
-                if (winRunKind == 2)
+                if (winRunKind == WinRunStage)
                 {
                     WinSetup.ArmReboot(winStagedPlan, null);
                     winArmed = true;
@@ -562,17 +562,17 @@ namespace EasyWin
         {
             switch (page)
             {
-                case 0:
+                case PgWelcome:
                     return rbGoWindows != null && (rbGoWindows.Checked || rbGoWinPe.Checked);
-                case 6:
+                case PgWinSource:
                     if (winOpening || (winDlLoading && rbWinDl.Checked)) return false;
                     if (winSource == null || SelectedWinImage == null) return false;
                     return WinSetup.ArchProblem(SelectedWinImage, isUefi) == null;
-                case 7:
+                case PgWinTarget:
                     return rbWinReinstall != null && ((rbWinReinstall.Checked && winDriveOk) || rbWinOther.Checked);
-                case 10:
+                case PgWinDrive:
                     return winDriveOk;
-                case 9:
+                case PgWinConfirm:
                     return chkWinBackedUp != null && chkWinBackedUp.Checked;
                 default:
                     return true;
@@ -583,47 +583,47 @@ namespace EasyWin
         {
             switch (currentPage)
             {
-                case 0:
+                case PgWelcome:
                     winBranch = rbGoWindows.Checked;
                     SetPartitionMode(false, false);
                     if (winBranch)
                     {
-                        ShowPage(6);
+                        ShowPage(PgWinSource);
                         if (!rbWinDl.Checked && !rbWinIsoMode.Checked) rbWinDl.Checked = true;
                     }
-                    else ShowPage(1);
+                    else ShowPage(PgChoose);
                     return true;
-                case 6:
-                    ShowPage(7);
+                case PgWinSource:
+                    ShowPage(PgWinTarget);
                     FillWinDrives(null);
                     return true;
-                case 7:
+                case PgWinTarget:
                     if (rbWinOther.Checked)
                     {
-                        ShowPage(10);
+                        ShowPage(PgWinDrive);
                         FillWinDrives(null);
                     }
                     else if (ValidateWinTarget())
                     {
                         PrepareWinSetupPage();
-                        ShowPage(8);
+                        ShowPage(PgWinSetup);
                     }
                     return true;
-                case 10:
+                case PgWinDrive:
                     if (ValidateWinTarget())
                     {
                         PrepareWinSetupPage();
-                        ShowPage(8);
+                        ShowPage(PgWinSetup);
                     }
                     return true;
-                case 8:
+                case PgWinSetup:
                     if (ValidateWinSetup())
                     {
                         PrepareWinConfirmPage();
-                        ShowPage(9);
+                        ShowPage(PgWinConfirm);
                     }
                     return true;
-                case 9:
+                case PgWinConfirm:
                     StartWinInstall();
                     return true;
                 default:
@@ -635,25 +635,25 @@ namespace EasyWin
         {
             switch (currentPage)
             {
-                case 6:
-                    ShowPage(0);
+                case PgWinSource:
+                    ShowPage(PgWelcome);
                     return true;
-                case 7:
-                    ShowPage(6);
+                case PgWinTarget:
+                    ShowPage(PgWinSource);
                     return true;
-                case 8:
-                    ShowPage(rbWinOther.Checked ? 10 : 7);
+                case PgWinSetup:
+                    ShowPage(rbWinOther.Checked ? PgWinDrive : PgWinTarget);
                     return true;
-                case 10:
-                    ShowPage(7);
+                case PgWinDrive:
+                    ShowPage(PgWinTarget);
                     FillWinDrives(null);
                     return true;
-                case 9:
-                    ShowPage(8);
+                case PgWinConfirm:
+                    ShowPage(PgWinSetup);
                     return true;
-                case 2:
+                case PgPartition:
                     if (!partForWindows) return false;
-                    ShowPage(partForWinTarget ? 10 : 7);
+                    ShowPage(partForWinTarget ? PgWinDrive : PgWinTarget);
                     FillWinDrives(null);
                     return true;
                 default:
@@ -665,7 +665,7 @@ namespace EasyWin
         {
             if (!partForWinTarget) existingWinPeDrive = drive;
             StartPartitionScan();
-            ShowPage(partForWinTarget ? 10 : 7);
+            ShowPage(partForWinTarget ? PgWinDrive : PgWinTarget);
             FillWinDrives(drive);
         }
 

@@ -241,11 +241,11 @@ namespace EasyWin
 
         void BuildWinPages()
         {
-            BuildWinSourcePage(pages[6]);
-            BuildWinTargetPage(pages[7]);
-            BuildWinDrivePage(pages[10]);
-            BuildWinSetupPage(pages[8]);
-            BuildWinConfirmPage(pages[9]);
+            BuildWinSourcePage(pages[PgWinSource]);
+            BuildWinTargetPage(pages[PgWinTarget]);
+            BuildWinDrivePage(pages[PgWinDrive]);
+            BuildWinSetupPage(pages[PgWinSetup]);
+            BuildWinConfirmPage(pages[PgWinConfirm]);
 
             btnWinDlCancel = CreateSecondaryButton("Huỷ tải", 494, 4, 90, 28);
             btnWinDlCancel.Visible = false;
@@ -255,7 +255,7 @@ namespace EasyWin
                 btnWinDlCancel.Enabled = false;
                 btnWinDlCancel.Text = "Đang huỷ...";
             };
-            pages[5].Controls.Add(btnWinDlCancel);
+            pages[PgProgress].Controls.Add(btnWinDlCancel);
             btnWinDlCancel.BringToFront();
 
             winOpenWorker = new BackgroundWorker();

@@ -13,7 +13,7 @@ namespace EasyWin
         void BtnInstall_Click(object sender, EventArgs e)
         {
             if (worker.IsBusy) return;
-            if (!(cboDrives.SelectedItem is DriveItem target)) { ShowPage(3); return; }
+            if (!(cboDrives.SelectedItem is DriveItem target)) { ShowPage(PgSource); return; }
 
             var src = txtSourcePath.Text.Trim();
 
@@ -57,7 +57,7 @@ namespace EasyWin
             if (rbPeDl.Checked)
             {   // ISO được tải trong worker; ở đây chỉ chọn nơi lưu
                 var pe = SelectedPe;
-                if (pe == null || !pe.Ok) { ShowPage(3); return; }
+                if (pe == null || !pe.Ok) { ShowPage(PgSource); return; }
                 p.Download = pe.Release;
                 // Tìm ổ khác ổ đích đủ chỗ để lưu bản tải về.
                 p.DownloadDrive = PickPeDownloadDrive(pe.Release, new[] { target.DriveLetter });
@@ -322,8 +322,8 @@ namespace EasyWin
                 Log("LỖI: " + err.Message);
 
                 string title = runIsPrepare ? (partForWindows ? "Chưa tạo được ổ mới" : "Chưa tạo được ổ WinPE")
-                    : winBranch && winRunKind == 2 ? "Chưa chuẩn bị được"
-                    : winBranch && winRunKind == 1 ? "Cài Windows chưa thành công"
+                    : winBranch && winRunKind == WinRunStage ? "Chưa chuẩn bị được"
+                    : winBranch && winRunKind == WinRunInstall ? "Cài Windows chưa thành công"
                     : "Cài đặt chưa thành công";
                 var wsx = err as WinSetupException;
                 if (wsx != null && wsx.Code == "cancel")
@@ -334,7 +334,7 @@ namespace EasyWin
                     lblRunIcon.ForeColor = TextSub;
                     return;   // "huỷ" là BỎ, không phải thành công
                 }
-                string extra = winBranch && !runIsPrepare && winRunKind == 2 ? "Ổ " + systemDrive + " chưa bị thay đổi." : "";
+                string extra = winBranch && !runIsPrepare && winRunKind == WinRunStage ? "Ổ " + systemDrive + " chưa bị thay đổi." : "";
                 string detail = err.Message.Trim();
                 if (extra.Length > 0 && detail.IndexOf("chưa bị thay đổi", StringComparison.OrdinalIgnoreCase) < 0) detail += "\r\n" + extra;
                 ShowRunResult(false, title, detail);
@@ -353,7 +353,7 @@ namespace EasyWin
                 rbUseExisting.Checked = true;
                 StartPartitionScan();
                 SelectDrive(pr.DriveLetter);
-                ShowPage(3);
+                ShowPage(PgSource);
                 return;
             }
 

@@ -17,7 +17,7 @@ namespace EasyWin {
             rbCreateNew.Description = "Lấy bớt chỗ trống của một ổ có sẵn để tạo ổ mới (khoảng 10 GB). Dữ liệu hiện có được giữ nguyên.";
             rbCreateNew.Location = new Point(20, 64);
             rbCreateNew.Size = new Size(276, 200);
-            rbCreateNew.CheckedChanged += (s, e) => { if (currentPage == 1) choiceTouched = true; UpdateNavState(); };
+            rbCreateNew.CheckedChanged += (s, e) => { if (currentPage == PgChoose) choiceTouched = true; UpdateNavState(); };
             page.Controls.Add(rbCreateNew);
 
             rbUseExisting = new ChoiceCard();
@@ -25,7 +25,7 @@ namespace EasyWin {
             rbUseExisting.Title = "Dùng ổ có sẵn";
             rbUseExisting.Location = new Point(308, 64);
             rbUseExisting.Size = new Size(276, 200);
-            rbUseExisting.CheckedChanged += (s, e) => { if (currentPage == 1) choiceTouched = true; UpdateNavState(); };
+            rbUseExisting.CheckedChanged += (s, e) => { if (currentPage == PgChoose) choiceTouched = true; UpdateNavState(); };
             page.Controls.Add(rbUseExisting);
         }
 
@@ -74,7 +74,7 @@ namespace EasyWin {
             numNewSize = new NumericUpDown();
             numNewSize.Location = new Point(166, 223);
             numNewSize.Size = new Size(64, 24);
-            numNewSize.Minimum = 4; numNewSize.Maximum = 2000; numNewSize.Value = 10;
+            numNewSize.Minimum = MinWinPeGb; numNewSize.Maximum = 2000; numNewSize.Value = DefaultWinPeGb;
             numNewSize.ValueChanged += (s, e) => RefreshPartRows();
             page.Controls.Add(numNewSize);
             Glass.Field(numNewSize);
@@ -325,7 +325,7 @@ namespace EasyWin {
         }
 
         private void BeginRun(bool prepare, object arg) {
-            if (!(arg is WinInstallPlan) && !(arg is WinReinstallPlan) && !prepare) winRunKind = 0;
+            if (!(arg is WinInstallPlan) && !(arg is WinReinstallPlan) && !prepare) winRunKind = WinRunNone;
             BeginRun(prepare, arg, null);
         }
 
@@ -349,7 +349,7 @@ namespace EasyWin {
                 lblProgressPercent.Text = "0%";
             }
             SetBusy(true);
-            ShowPage(5);
+            ShowPage(PgProgress);
             worker.RunWorkerAsync(arg);
         }
 
@@ -360,7 +360,7 @@ namespace EasyWin {
             lblRunTitle.Text = title;
             lblResult.Text = text;
             LayoutProgressPage(true);
-            ShowPage(5);
+            ShowPage(PgProgress);
         }
 
         // ---------------------------------------------------------------------
@@ -370,40 +370,40 @@ namespace EasyWin {
             currentPage = n;
             for (int i = 0; i < pages.Length; i++) pages[i].Visible = (i == n);
 
-            bool trackInstall = winBranch && n != 0;
-            bool done = trackInstall && n == 5 && !isBusy && !runFailed && !runIsPrepare;
+            bool trackInstall = winBranch && n != PgWelcome;
+            bool done = trackInstall && n == PgProgress && !isBusy && !runFailed && !runIsPrepare;
             stepBar.Steps = trackInstall ? WinSteps : WinPeSteps;
-            stepBar.Visible = (n != 0);
+            stepBar.Visible = (n != PgWelcome);
             if (trackInstall) {
                 switch (n) {
-                    case 6: stepBar.Current = 0; break;
-                    case 7: case 10: case 2: stepBar.Current = 1; break;
-                    case 8: stepBar.Current = 2; break;
-                    case 9: stepBar.Current = 3; break;
+                    case PgWinSource: stepBar.Current = 0; break;
+                    case PgWinTarget: case PgWinDrive: case PgPartition: stepBar.Current = 1; break;
+                    case PgWinSetup: stepBar.Current = 2; break;
+                    case PgWinConfirm: stepBar.Current = 3; break;
                     default: stepBar.Current = 4; break;
                 }
             } else
-                stepBar.Current = n <= 2 ? 0 : (n == 3 ? 1 : (n == 4 ? 2 : 3));
-            stepBar.Finished = (n == 5 && !isBusy && !runFailed && !runIsPrepare && !(trackInstall && winRunKind == 2));
+                stepBar.Current = n <= PgPartition ? 0 : (n == PgSource ? 1 : (n == PgBoot ? 2 : 3));
+            stepBar.Finished = (n == PgProgress && !isBusy && !runFailed && !runIsPrepare && !(trackInstall && winRunKind == WinRunStage));
 
-            btnClean.Visible = (n == 0);
-            btnRefreshParts.Visible = (n == 2);
-            btnBack.Visible = (n != 0 && !(n == 5 && isBusy));
-            btnPrimary.Visible = !(n == 5 && isBusy);
-            btnBack.Text = (n != 5) ? "‹ Quay lại" : (done && winRunKind == 2 ? "Huỷ cài lại" : (done && winRunKind == 1 ? "Để sau" : "Về trang đầu"));
+            btnClean.Visible = (n == PgWelcome);
+            btnRefreshParts.Visible = (n == PgPartition);
+            btnBack.Visible = (n != PgWelcome && !(n == PgProgress && isBusy));
+            btnPrimary.Visible = !(n == PgProgress && isBusy);
+            btnBack.Text = (n != PgProgress) ? "‹ Quay lại" : (done && winRunKind == WinRunStage ? "Huỷ cài lại" : (done && winRunKind == WinRunInstall ? "Để sau" : "Về trang đầu"));
 
             switch (n) {
-                case 0: btnPrimary.Text = "Bắt đầu ›"; break;
-                case 1: btnPrimary.Text = "Tiếp tục ›"; UpdateChooseCards(); break;
-                case 2: btnPrimary.Text = (partForWindows) ? "Tạo ổ ›" : "Tạo ổ WinPE ›"; break;
-                case 3: btnPrimary.Text = "Tiếp tục ›"; UpdateDriveHint();
+                case PgWelcome: btnPrimary.Text = "Bắt đầu ›"; break;
+                case PgChoose: btnPrimary.Text = "Tiếp tục ›"; UpdateChooseCards(); break;
+                case PgPartition: btnPrimary.Text = (partForWindows) ? "Tạo ổ ›" : "Tạo ổ WinPE ›"; break;
+                case PgSource: btnPrimary.Text = "Tiếp tục ›"; UpdateDriveHint();
                         if (rbPeDl.Checked) CheckPeSources(false); break;
-                case 4: btnPrimary.Text = "Bắt đầu cài đặt"; break;
-                case 6: case 7: case 8: case 10: btnPrimary.Text = "Tiếp tục ›"; break;
-                case 9: btnPrimary.Text = "Cài đặt"; break;
-                case 5: btnPrimary.Text = runFailed ? "‹ Thử lại" : (done && winRunKind == 2 ? "Khởi động lại để cài" : (done && winRunKind == 1 ? "Khởi động lại ngay" : "Đóng")); break;
+                case PgBoot: btnPrimary.Text = "Bắt đầu cài đặt"; break;
+                case PgWinSource: case PgWinTarget: case PgWinSetup: case PgWinDrive: btnPrimary.Text = "Tiếp tục ›"; break;
+                case PgWinConfirm: btnPrimary.Text = "Cài đặt"; break;
+                case PgProgress: btnPrimary.Text = runFailed ? "‹ Thử lại" : (done && winRunKind == WinRunStage ? "Khởi động lại để cài" : (done && winRunKind == WinRunInstall ? "Khởi động lại ngay" : "Đóng")); break;
             }
-            if (n == 2) UpdatePrepareUi();
+            if (n == PgPartition) UpdatePrepareUi();
             UpdateNavState();
         }
 
@@ -412,10 +412,10 @@ namespace EasyWin {
             if (btnPrimary == null || pages == null) return;
             bool e = !isBusy;
             switch (currentPage) {
-                case 1: e = e && (rbCreateNew.Checked || rbUseExisting.Checked); break;
-                case 2: e = e && !scanningParts && Fits(SelectedPart); break;
-                case 3: e = e && cboDrives.SelectedItem != null && (!rbPeDl.Checked || (SelectedPe != null && SelectedPe.Ok)); break;
-                case 4: e = e && (rbModeF11.Checked || rbModeDualBoot.Checked || rbModeBoth.Checked); break;
+                case PgChoose: e = e && (rbCreateNew.Checked || rbUseExisting.Checked); break;
+                case PgPartition: e = e && !scanningParts && Fits(SelectedPart); break;
+                case PgSource: e = e && cboDrives.SelectedItem != null && (!rbPeDl.Checked || (SelectedPe != null && SelectedPe.Ok)); break;
+                case PgBoot: e = e && (rbModeF11.Checked || rbModeDualBoot.Checked || rbModeBoth.Checked); break;
                 default: e = e && WinNavOk(currentPage); break;
             }
             btnPrimary.Enabled = e;
@@ -427,27 +427,27 @@ namespace EasyWin {
             if (worker.IsBusy) return;
             if (WinPrimaryClick()) return;
             switch (currentPage) {
-                case 1:
+                case PgChoose:
                     choiceTouched = true;
                     if (rbCreateNew.Checked) {
-                        ShowPage(2);
+                        ShowPage(PgPartition);
                         if (!scanningParts && lvShrinkFrom.Items.Count == 0) StartPartitionScan();
                     } else {
                         if (existingWinPeDrive != null) SelectDrive(existingWinPeDrive);
-                        ShowPage(3);
+                        ShowPage(PgSource);
                     }
                     break;
-                case 2: CreatePartition(); break;
-                case 3:
-                    if (ValidateSourceStep()) ShowPage(4);
+                case PgPartition: CreatePartition(); break;
+                case PgSource:
+                    if (ValidateSourceStep()) ShowPage(PgBoot);
                     break;
-                case 4: BtnInstall_Click(sender, e); break;
-                case 5:
+                case PgBoot: BtnInstall_Click(sender, e); break;
+                case PgProgress:
                     if (runFailed) {
-                        if (runIsPrepare) { ShowPage(2); StartPartitionScan(); }
-                        else if (winBranch) ShowPage(9);
-                        else ShowPage(4);
-                    } else if (winBranch && !runIsPrepare && winRunKind != 0) {
+                        if (runIsPrepare) { ShowPage(PgPartition); StartPartitionScan(); }
+                        else if (winBranch) ShowPage(PgWinConfirm);
+                        else ShowPage(PgBoot);
+                    } else if (winBranch && !runIsPrepare && winRunKind != WinRunNone) {
                         WinRebootClicked();
                     } else Close();
                     break;
@@ -458,16 +458,16 @@ namespace EasyWin {
             if (worker.IsBusy) return;
             if (WinBackClick()) return;
             switch (currentPage) {
-                case 1: ShowPage(0); break;
-                case 2: ShowPage(1); break;
-                case 3: ShowPage(1); break;
-                case 4: ShowPage(3); break;
-                case 5:
+                case PgChoose: ShowPage(PgWelcome); break;
+                case PgPartition: ShowPage(PgChoose); break;
+                case PgSource: ShowPage(PgChoose); break;
+                case PgBoot: ShowPage(PgSource); break;
+                case PgProgress:
                     if (WinStagedWaiting) CancelWinStaged();   // huỷ lịch cài, không khởi động lại
                     runFailed = false;
                     LoadDrives();
                     StartPartitionScan();
-                    ShowPage(0);
+                    ShowPage(PgWelcome);
                     break;
             }
         }
@@ -515,7 +515,7 @@ namespace EasyWin {
             existingWinPeDrive = FindExistingWinPeDrive();
             UpdateChooseCards();
             RefreshPartRows();
-            if (currentPage == 10) FillWinDriveList();
+            if (currentPage == PgWinDrive) FillWinDriveList();
             UpdateWinPeNote();
             if (partPreselect != null) {
                 foreach (ListViewItem it in lvShrinkFrom.Items) {
