@@ -247,7 +247,7 @@ namespace EasyWin
         {
             ClearWinEditions();
             WinImage first = src.Images[0];
-            int major = first.Build >= 22000 ? PageCount : 10;
+            int major = first.Build >= 22000 ? 11 : 10;
             lblWinIsoInfo.ForeColor = TextOk;
             if (src.Remote != null)
             {
@@ -303,7 +303,7 @@ namespace EasyWin
 
         void LoadWinCatalog()
         {
-            int major = cboWinProduct.SelectedIndex == 1 ? 10 : PageCount;
+            int major = cboWinProduct.SelectedIndex == 1 ? 10 : 11;
             int req = ++winDlReq;
             winDlLoading = true;
             winDlSource = null;
