@@ -197,7 +197,7 @@ namespace EasyWin
                 MessageBox.Show(msg, "Chưa tải được", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 return false;
             }
-            long need = st.Release.IsoSize + 268435456L;
+            long need = st.Release.IsoSize + 256 * MB;
             try
             {
                 DriveInfo di = new DriveInfo(drive.DriveLetter);
@@ -208,7 +208,7 @@ namespace EasyWin
                         MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     return false;
                 }
-                if (IsFat(drive) && st.Release.IsoSize >= 4194304000L)
+                if (IsFat(drive) && st.Release.IsoSize >= 4000 * MB)
                 {
                     MessageBox.Show("Ổ " + drive.DriveLetter + " dùng FAT32 nên không chứa được tệp trên 4 GB của bản này. Hãy chọn ổ NTFS.",
                         "Không chép được", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
@@ -289,7 +289,7 @@ namespace EasyWin
                 target = null;
                 if (item.ShrinkSystem)
                 {
-                    reserveOnSystem = WinStageNewGb * GB + 10737418240L;
+                    reserveOnSystem = WinStageNewGb * GB + 10 * GB;
                     return;
                 }
                 stage = item.Letter;
@@ -351,8 +351,8 @@ namespace EasyWin
             try
             {
                 DriveInfo d = new DriveInfo(letter);
-                if (d.TotalSize < rel.IsoSize + 268435456L) return null;
-                if (d.DriveFormat.StartsWith("FAT", StringComparison.OrdinalIgnoreCase) && rel.IsoSize >= 4194304000L)
+                if (d.TotalSize < rel.IsoSize + 256 * MB) return null;
+                if (d.DriveFormat.StartsWith("FAT", StringComparison.OrdinalIgnoreCase) && rel.IsoSize >= 4000 * MB)
                     return null;
             }
             catch { return null; }
@@ -524,7 +524,7 @@ namespace EasyWin
                     PartInfo src = PickRescueSource(ScanPartitions(systemDrive), addon.SizeBytes,
                         addon.WinTarget, addon.StageDrive, addon.ReserveOnSystem, out why);
                     if (src == null) throw new Exception(why);
-                    string fs = isUefi && rel.IsoSize < 4194304000L ? "FAT32" : "NTFS";
+                    string fs = isUefi && rel.IsoSize < 4000 * MB ? "FAT32" : "NTFS";
                     drive = CreatePartitionCore(new PrepareParams
                     {
                         Source = src,

@@ -25,7 +25,7 @@ namespace EasyWin
             if (p.IsUnallocated)
             {
                 // Vùng chưa cấp: chừa ~16 MB (phân vùng MSR Windows tự tạo)
-                p.Available = Math.Max(0, p.Size - 16777216L);
+                p.Available = Math.Max(0, p.Size - 16 * MB);
                 if (usbBus)
                     p.Reason = "nằm trên ổ cắm ngoài (USB)";
                 else if (needsPrimary)
@@ -35,9 +35,9 @@ namespace EasyWin
             }
             else
             {
-                long vmi = p.IsSystemDrive ? 21474836480L : 2147483648L;
+                long vmi = p.IsSystemDrive ? 20 * GB : 2 * GB;
                 // Giữ đệm 0,5 GB dưới mức phương án tồi nhất Windows cho biết
-                long byMin = p.SizeMin >= 0 ? p.Size - p.SizeMin - 536870912L
+                long byMin = p.SizeMin >= 0 ? p.Size - p.SizeMin - 512 * MB
                                             : (p.IsPending ? long.MaxValue : 0);
                 long byMax = p.Free - vmi;
                 p.Available = Math.Max(0, Math.Min(byMin, byMax));
@@ -57,7 +57,7 @@ namespace EasyWin
                                 + FormatSize(p.Free);
             }
 
-            if (p.Reason == null && p.Available < 4294967296L)
+            if (p.Reason == null && p.Available < 4 * GB)
                 p.Reason = "không đủ dung lượng trống";
 
             p.DisplayText += p.Reason == null

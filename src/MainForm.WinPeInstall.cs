@@ -154,8 +154,8 @@ namespace EasyWin
                     bg.ReportProgress(15, $"Cần sao chép {plan.Items.Count} tệp ({FormatSize(plan.CopyBytes)}), bỏ qua {plan.SkippedCount} tệp đã có sẵn.");
 
                     long free = new DriveInfo(p.TargetRoot).AvailableFreeSpace;
-                    if (plan.ExtraBytesNeeded + 64L * 1024 * 1024 > free)
-                        throw new Exception($"Ổ {p.TargetDrive} không đủ dung lượng: cần thêm khoảng {FormatSize(plan.ExtraBytesNeeded + 64L * 1024 * 1024)}, hiện chỉ còn trống {FormatSize(free)}.");
+                    if (plan.ExtraBytesNeeded + 64 * MB > free)
+                        throw new Exception($"Ổ {p.TargetDrive} không đủ dung lượng: cần thêm khoảng {FormatSize(plan.ExtraBytesNeeded + 64 * MB)}, hiện chỉ còn trống {FormatSize(free)}.");
 
                     ExecuteCopyPlan(plan, bg, 15, 80);
                     bg.ReportProgress(80, "Sao chép tệp tin hoàn tất!");
@@ -423,7 +423,7 @@ namespace EasyWin
                 f.Font = new Font("Segoe UI", 9F);
                 f.BackColor = Color.FromArgb(243, 243, 243);
                 f.Icon = Icon;
-                Glass.ApplyBackground(f, 0x00, 0xF4);
+                Glass.ApplyBackground(f, 0, 244);
 
                 var lblTitle = new Label
                 {

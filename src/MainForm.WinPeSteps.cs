@@ -300,7 +300,7 @@ namespace EasyWin
             if (sender is GlassButton) return; // GlassButton tu ve, khong bam mau co dinh
             Button b = (Button)sender;
             b.BackColor = b.Enabled
-                ? Color.FromArgb(0, 103, 192)
+                ? Accent
                 : Color.FromArgb(204, 204, 204);
         }
         void BootMode_CheckedChanged(object sender, EventArgs e)

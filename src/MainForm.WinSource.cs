@@ -510,7 +510,7 @@ namespace EasyWin
                     {
                         Directory.Delete(d, true);
                     }
-                    string spay = WinSetup.NormalizeDrive(di.Name.Substring(0, 2)) + "\\EasywinPE_Tai";
+                    string spay = WinSetup.NormalizeDrive(di.Name.Substring(0, 2)) + "\\" + WinDownload.LegacyDownloadDirName;
                     if (Directory.Exists(spay))
                     {
                         Directory.Delete(spay, true);
@@ -686,13 +686,13 @@ namespace EasyWin
         {
             get
             {
-                return winSource != null ? WinSetup.StagingBytesNeeded(winSource, true) : 12884901888;
+                return winSource != null ? WinSetup.StagingBytesNeeded(winSource, true) : 12 * GB;
             }
         }
 
         long WinTargetNeed
         {
-            get { return SelectedWinImage != null ? WinSetup.RequiredBytes(SelectedWinImage) : 32212254720; }
+            get { return SelectedWinImage != null ? WinSetup.RequiredBytes(SelectedWinImage) : 30 * GB; }
         }
 
         long WinStageNewGb

@@ -262,7 +262,7 @@ namespace EasyWin
             return src;
         }
 
-        public static string DownloadDir(string drive) { return WinSetup.NormalizeDrive(drive) + @"\EasyWin_Tai"; }
+        public static string DownloadDir(string drive) { return WinSetup.NormalizeDrive(drive) + @"\" + DownloadDirName; }
 
         // Tải bộ cài vào ổ đã chọn (tải tiếp phần đã có),
         // kiểm tra mã hash rồi đặt lại thành install.esd
