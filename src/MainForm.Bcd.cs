@@ -74,7 +74,7 @@ try {
             foreach (BcdBlock b in EnumBcd("/enum osloader"))
             {
                 if (!IsWinPeRamdiskLoader(b)) continue;
-                if (drive != null && b.Text.IndexOf("ramdisk=[" + drive + "]", OIC) < 0) continue;
+                if (drive != null && b.Text.IndexOf("ramdisk=[" + drive + "]", IgnoreCase) < 0) continue;
                 foreach (Match m in Regex.Matches(b.Text, @"ramdisk=\[[^\]]*\][^,\r\n]*,(\{[0-9a-fA-F-]{36}\})"))
                     if (!devices.Contains(m.Groups[1].Value)) devices.Add(m.Groups[1].Value);
                 if (BcdDelete(b.Id)) removed++;
@@ -97,7 +97,7 @@ try {
         {
             string cur = Bcd("/enum all", false);
             foreach (string g in RecordedGuids())
-                if (cur.IndexOf(g, OIC) >= 0) BcdDelete(g);
+                if (cur.IndexOf(g, IgnoreCase) >= 0) BcdDelete(g);
             PruneStateFile();
         }
 
@@ -193,8 +193,8 @@ try {
         {
             bg.ReportProgress(90, "Thêm \"" + name + "\" vào Menu Boot (Boot Option) của máy...");
             foreach (BcdBlock b in EnumBcd("/enum firmware"))
-                if (!IsWellKnownId(b.Id) && b.Text.IndexOf("partition=" + drive, OIC) >= 0
-                    && b.Text.IndexOf(@"\EFI\boot\bootx64.efi", OIC) >= 0)
+                if (!IsWellKnownId(b.Id) && b.Text.IndexOf("partition=" + drive, IgnoreCase) >= 0
+                    && b.Text.IndexOf(@"\EFI\boot\bootx64.efi", IgnoreCase) >= 0)
                     BcdDelete(b.Id);   // mục cũ của chính ổ này
 
             string id = ExtractGuid(Bcd("/copy {bootmgr} /d \"" + name + "\"", true));

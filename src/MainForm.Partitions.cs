@@ -152,7 +152,7 @@ namespace EasyWin
         static string MediaText(PartInfo p)
         {
             foreach (string m in new[] { "SSD", "HDD", "NVMe" })
-                if (m.Equals(p.MediaType, OIC)) return m;
+                if (m.Equals(p.MediaType, IgnoreCase)) return m;
             return "Không rõ";
         }
 

@@ -683,8 +683,8 @@ namespace EasyWin
                 float x1 = colW * seg + colW / 2f + 11f + 6f;
                 float x2 = colW * (seg + 1) + colW / 2f - 11f - 6f;
                 bool segDone = finished || seg < current;
-                using (Pen cyl = new Pen(segDone ? MainForm.Accent : inactive, 2f))
-                    g.DrawLine(cyl, x1, 11f, x2, 11f);
+                using (Pen link = new Pen(segDone ? MainForm.Accent : inactive, 2f))
+                    g.DrawLine(link, x1, 11f, x2, 11f);
             }
 
             for (int i = 0; i < n; i++)

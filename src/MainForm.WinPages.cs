@@ -35,11 +35,11 @@ namespace EasyWin
             }
             else
             {
-                long vmi = p.IsSystemDrive ? 20 * GB : 2 * GB;
+                long keepFree = p.IsSystemDrive ? 20 * GB : 2 * GB;
                 // Giữ đệm 0,5 GB dưới mức phương án tồi nhất Windows cho biết
                 long byMin = p.SizeMin >= 0 ? p.Size - p.SizeMin - 512 * MB
                                             : (p.IsPending ? long.MaxValue : 0);
-                long byMax = p.Free - vmi;
+                long byMax = p.Free - keepFree;
                 p.Available = Math.Max(0, Math.Min(byMin, byMax));
 
                 if (usbBus)

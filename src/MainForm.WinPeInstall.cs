@@ -33,10 +33,10 @@ namespace EasyWin
             {   // Ổ cứng trong không phải FAT: đa số firmware UEFI không đọc được NTFS
                 if (!FirmwareReadsNtfs || !IsNtfs(target))
                 {
-                    var nChoice = MessageBox.Show("Ổ " + target.DriveLetter + " đang dùng định dạng " + target.FileSystem + ". Đa số máy UEFI không nhận ổ NTFS trong Boot Menu, nên chế độ Boot Option có thể không khởi động được.\n\n" +
+                    var answer = MessageBox.Show("Ổ " + target.DriveLetter + " đang dùng định dạng " + target.FileSystem + ". Đa số máy UEFI không nhận ổ NTFS trong Boot Menu, nên chế độ Boot Option có thể không khởi động được.\n\n" +
                         "Khuyên dùng: chọn \"Dual-Boot Windows\".\n\n" +
                         "Bạn vẫn muốn tiếp tục với Boot Option?", "Cảnh báo", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
-                    if (nChoice != DialogResult.Yes) return;
+                    if (answer != DialogResult.Yes) return;
                 }
             }
 

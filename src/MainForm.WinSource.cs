@@ -510,10 +510,10 @@ namespace EasyWin
                     {
                         Directory.Delete(d, true);
                     }
-                    string spay = WinSetup.NormalizeDrive(di.Name.Substring(0, 2)) + "\\" + WinDownload.LegacyDownloadDirName;
-                    if (Directory.Exists(spay))
+                    string legacyDir = WinSetup.NormalizeDrive(di.Name.Substring(0, 2)) + "\\" + WinDownload.LegacyDownloadDirName;
+                    if (Directory.Exists(legacyDir))
                     {
-                        Directory.Delete(spay, true);
+                        Directory.Delete(legacyDir, true);
                     }
                 }
                 catch

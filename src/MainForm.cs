@@ -16,7 +16,7 @@ namespace EasyWin
         const long GB = 1024L * 1024 * 1024, MB = 1024L * 1024;
         const int MinWinPeGb = 4, DefaultWinPeGb = 10;
         const string WinPeLabel = "WinPE";
-        const StringComparison OIC = StringComparison.OrdinalIgnoreCase;
+        const StringComparison IgnoreCase = StringComparison.OrdinalIgnoreCase;
 
         readonly string systemDrive;
         readonly int systemDiskNumber;

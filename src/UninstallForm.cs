@@ -485,24 +485,24 @@ public class UninstallForm : Form
     void RemoveAppTraces()
     {
         TryDeleteFile(ReadValue("DesktopShortcut"));
-        string[] scLinks = { "EasywinPE.lnk", "EasyWin.lnk" };
-        foreach (string lk in scLinks)
+        string[] shortcuts = { "EasywinPE.lnk", "EasyWin.lnk" };
+        foreach (string shortcut in shortcuts)
         {
-            TryDeleteFile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), lk));
-            TryDeleteFile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), lk));
+            TryDeleteFile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), shortcut));
+            TryDeleteFile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), shortcut));
         }
 
         // Thư mục Start Menu: đường dẫn ghi lúc cài là chuẩn nhất, nhưng
         // nếu nó không còn (đổi cách cài, dọn tay) thì đoán theo tên.
-        string sm = ReadValue("StartMenuFolder");
-        if (!string.IsNullOrEmpty(sm) && Path.GetFileName(sm.TrimEnd('\\')).Equals("EasywinPE", StringComparison.OrdinalIgnoreCase) ||
-            !string.IsNullOrEmpty(sm) && Path.GetFileName(sm.TrimEnd('\\')).Equals("EasyWin", StringComparison.OrdinalIgnoreCase))
-            TryDeleteDir(sm);
-        string[] spNames = { "EasywinPE", "EasyWin" };
-        foreach (string spName in spNames)
+        string startMenu = ReadValue("StartMenuFolder");
+        if (!string.IsNullOrEmpty(startMenu) && Path.GetFileName(startMenu.TrimEnd('\\')).Equals("EasywinPE", StringComparison.OrdinalIgnoreCase) ||
+            !string.IsNullOrEmpty(startMenu) && Path.GetFileName(startMenu.TrimEnd('\\')).Equals("EasyWin", StringComparison.OrdinalIgnoreCase))
+            TryDeleteDir(startMenu);
+        string[] menuFolders = { "EasywinPE", "EasyWin" };
+        foreach (string menuFolder in menuFolders)
         {
-            TryDeleteDir(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), spName));
-            TryDeleteDir(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), spName));
+            TryDeleteDir(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), menuFolder));
+            TryDeleteDir(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), menuFolder));
         }
 
         // Registry cuối cùng — Settings > Apps. Làm SAU khi đã đọc xong

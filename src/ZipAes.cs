@@ -194,11 +194,11 @@ namespace EasyWin
                 int keyLen = 8 + strength * 8;
                 int saltLen = keyLen / 2;
                 byte[] salt = ReadAt(s, dataStart, saltLen);
-                byte[] vv = ReadAt(s, dataStart + saltLen, 2);
+                byte[] check = ReadAt(s, dataStart + saltLen, 2);
                 byte[] material;
                 using (Rfc2898DeriveBytes kdf = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password ?? ""), salt, 1000))
                     material = kdf.GetBytes(keyLen * 2 + 2);
-                if (material[keyLen * 2] != vv[0] || material[keyLen * 2 + 1] != vv[1])
+                if (material[keyLen * 2] != check[0] || material[keyLen * 2 + 1] != check[1])
                     throw new InvalidDataException("sai mật khẩu giải nén");
                 byte[] encKey = new byte[keyLen], macKey = new byte[keyLen];
                 Buffer.BlockCopy(material, 0, encKey, 0, keyLen);
