@@ -624,7 +624,7 @@ namespace EasyWin
             double phase = (ms % 1500.0) / 1500.0;
             float sweep = (float)(20 + 250 * (0.5 - 0.5 * Math.Cos(phase * 2 * Math.PI))); // 20°..270°
             float start = (float)(ms * 0.36 % 360 + phase * 180);
-            using (Pen track = new Pen(System.Drawing.Color.FromArgb(40, ArcColor), pen))
+            using (Pen track = new Pen(Color.FromArgb(40, ArcColor), pen))
                 g.DrawEllipse(track, r);
             using (Pen arc = new Pen(ArcColor, pen))
             {
@@ -675,7 +675,7 @@ namespace EasyWin
             g.SmoothingMode = SmoothingMode.AntiAlias;
             int n = Steps.Length;
             float colW = Width / (float)n;
-            Color inactive = System.Drawing.Color.FromArgb(70, 60, 70, 100);
+            Color inactive = Color.FromArgb(70, 60, 70, 100);
 
             // Nối các bước bằng vạch, tô đậm phần đã qua.
             for (int seg = 0; seg < n - 1; seg++)
@@ -706,17 +706,17 @@ namespace EasyWin
                 else
                 {
                     // Bước sau: hình tròn trắng, viền xám.
-                    using (SolidBrush fill = new SolidBrush(System.Drawing.Color.FromArgb(210, 255, 255, 255)))
+                    using (SolidBrush fill = new SolidBrush(Color.FromArgb(210, 255, 255, 255)))
                         g.FillEllipse(fill, circle);
                     using (Pen rim = new Pen(inactive, 1.5f))
                         g.DrawEllipse(rim, circle);
-                    TextRenderer.DrawText(g, (i + 1).ToString(), NumFont, circle, System.Drawing.Color.FromArgb(140, 140, 140),
+                    TextRenderer.DrawText(g, (i + 1).ToString(), NumFont, circle, Color.FromArgb(140, 140, 140),
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 }
 
                 Rectangle labelBounds = new Rectangle((int)(colW * i), 26, (int)colW, 18);
                 TextRenderer.DrawText(g, Steps[i], active ? LabelFontBold : LabelFont, labelBounds,
-                    active ? MainForm.TextMain : (done ? MainForm.TextSub : System.Drawing.Color.FromArgb(150, 150, 150)),
+                    active ? MainForm.TextMain : (done ? MainForm.TextSub : Color.FromArgb(150, 150, 150)),
                     TextFormatFlags.HorizontalCenter);
             }
         }

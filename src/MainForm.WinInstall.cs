@@ -142,7 +142,7 @@ namespace EasyWin
                 lblPartSize.Text = "Dung lượng ổ Windows:";
                 long minGb = (WinTargetNeed + GB - 1) / GB;
                 lblPartSizeNote.Text = "GB  (tối thiểu " + minGb + " GB, nên dùng 64 GB trở lên)";
-                numNewSize.Value = System.Math.Max(numNewSize.Minimum, System.Math.Min(numNewSize.Maximum, System.Math.Max(64, minGb)));
+                numNewSize.Value = Math.Max(numNewSize.Minimum, Math.Min(numNewSize.Maximum, Math.Max(64, minGb)));
             }
             else
             {
@@ -151,7 +151,7 @@ namespace EasyWin
                 lblPartSize.Text = "Dung lượng ổ mới:";
                 long minGb = (WinStageNeed + GB - 1) / GB + 1;
                 lblPartSizeNote.Text = "GB  (cần tối thiểu " + minGb + " GB)";
-                numNewSize.Value = System.Math.Max(numNewSize.Minimum, System.Math.Min(numNewSize.Maximum, WinStageNewGb));
+                numNewSize.Value = Math.Max(numNewSize.Minimum, Math.Min(numNewSize.Maximum, WinStageNewGb));
             }
         }
 
@@ -166,7 +166,7 @@ namespace EasyWin
                 UseWaitCursor = true;
                 Application.DoEvents();
 
-                var sysInfo = new System.IO.DriveInfo(systemDrive);
+                var sysInfo = new DriveInfo(systemDrive);
                 if (sysInfo.TotalSize < WinTargetNeed)
                 {
                     MessageBox.Show("Ổ " + systemDrive + " quá nhỏ (" + FormatSize(sysInfo.TotalSize) +
@@ -321,7 +321,7 @@ namespace EasyWin
                 var plan = new WinReinstallPlan();
                 plan.Source = winSource; plan.Image = img;
                 plan.TargetDrive = systemDrive;
-                if (drv.ShrinkSystem) { plan.AutoStageFrom = systemDrive; plan.AutoStageBytes = (long)WinStageNewGb * GB; }
+                if (drv.ShrinkSystem) { plan.AutoStageFrom = systemDrive; plan.AutoStageBytes = WinStageNewGb * GB; }
                 else plan.StagingDrive = drv.Letter;
                 plan.KeepDrivers = chkWinDrivers.Checked;
                 plan.Setup = setup;
@@ -343,13 +343,13 @@ namespace EasyWin
                 plan.Setup = setup;
                 plan.BootName = img.Title + " (moi)";
                 winRunKind = WinRunInstall;
-                BeginRun(false, (object)plan, "Đang cài Windows...");
+                BeginRun(false, plan, "Đang cài Windows...");
             }
         }
 
         private void DoWinRun(BackgroundWorker bg, DoWorkEventArgs e)
         {
-            WinProgress progress = (pct, msg, important) => bg.ReportProgress(pct, important ? (object)msg : (object)new StatusOnly(msg));
+            WinProgress progress = (pct, msg, important) => bg.ReportProgress(pct, important ? (object)msg : new StatusOnly(msg));
             var plan = e.Argument as WinInstallPlan;
             var reins = e.Argument as WinReinstallPlan;
             bool madeTemp = false;
@@ -393,7 +393,7 @@ namespace EasyWin
                 }
                 e.Result = e.Argument;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 ShowWinDlCancel(false);
                 if (ex is OperationCanceledException)
@@ -474,7 +474,7 @@ namespace EasyWin
                 UseWaitCursor = true;
                 WinSetup.CancelReinstall(winStagedPlan.StagingDrive, null);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 MessageBox.Show("Không xoá hết được bộ cài tạm: " + ex.Message, "Huỷ cài lại", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
@@ -550,7 +550,7 @@ namespace EasyWin
                 if (line.StartsWith("[") && close > 0) line = line.Substring(close + 1).Trim();
                 if (line.Length > 0) lines.Add(line);
             }
-            int start = System.Math.Max(0, lines.Count - n);
+            int start = Math.Max(0, lines.Count - n);
             return string.Join("\n", lines.GetRange(start, lines.Count - start).ToArray());
         }
 
@@ -683,19 +683,18 @@ namespace EasyWin
                 if (!force && s.CheckedAt != DateTime.MinValue && (s.Ok ? ageMin < 30 : ageMin < 1)) continue;
 
                 s.Checking = true;
-                PeSourceState st = s;
                 ThreadPool.QueueUserWorkItem(_ =>
                 {
                     PeRelease rel = null;
                     string err = null;
-                    try { rel = PeDownload.Check(st.Kind); }
+                    try { rel = PeDownload.Check(s.Kind); }
                     catch (Exception ex) { err = ex.Message.Replace("\n", " ").Trim(); }
                     Action done = () =>
                     {
-                        st.Release = rel;
-                        st.Error = err;
-                        st.Checking = false;
-                        st.CheckedAt = DateTime.UtcNow;
+                        s.Release = rel;
+                        s.Error = err;
+                        s.Checking = false;
+                        s.CheckedAt = DateTime.UtcNow;
                         OnPeSourcesChanged();
                     };
                     try { if (IsHandleCreated && !IsDisposed) BeginInvoke(done); } catch { }

@@ -358,7 +358,7 @@ namespace EasyWin
             var cards = new ChoiceCard[] { rbModeF11, rbModeDualBoot, rbModeBoth };
             foreach (ChoiceCard c in cards)
             {
-                c.Badge = (object)c == (object)rec ? "Khuyên dùng" : null;
+                c.Badge = c == rec ? "Khuyên dùng" : null;
                 c.Invalidate();
             }
             rec.Checked = true;

@@ -326,13 +326,12 @@ public class UninstallForm : Form
 
             string err = null, extendErr = null;
             bool ok = false;
-            WinPePart cur = p;
             MainForm.RunPowerShellLines(BuildDeletePartitionScript(p.Volume, p.SourceVolume), delegate(string line)
             {
                 line = line.Trim();
                 if (line == "STEP|extend")
                 {
-                    bg.ReportProgress(basePct + 10, "Đang trả dung lượng lại cho ổ " + cur.SourceLetter + ": (có thể mất vài phút, KHÔNG tắt máy)...");
+                    bg.ReportProgress(basePct + 10, "Đang trả dung lượng lại cho ổ " + p.SourceLetter + ": (có thể mất vài phút, KHÔNG tắt máy)...");
                 }
                 else if (line.StartsWith("EXT|fail|"))
                 {

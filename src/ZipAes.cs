@@ -258,7 +258,7 @@ namespace EasyWin
             public override int Read(byte[] buffer, int offset, int count)
             {
                 if (Left <= 0) return 0;
-                int r = Base.Read(buffer, offset, (int)Math.Min((long)count, Left));
+                int r = Base.Read(buffer, offset, (int)Math.Min(count, Left));
                 if (r <= 0) throw new InvalidDataException("tệp zip bị cụt");
                 Left -= r;
                 OnData(buffer, offset, r);
