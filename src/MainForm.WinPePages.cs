@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
-using System.IO;
-using System.IO.Compression;
 using System.Windows.Forms;
 
 namespace EasyWin {

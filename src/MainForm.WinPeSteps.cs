@@ -3,13 +3,7 @@ using System.IO;
 using System.Text;
 using System.Windows.Forms;
 using System.Drawing;
-using Microsoft.Win32;
 using System.Collections.Generic;
-using System.Xml.Serialization;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 
 namespace EasyWin
 {

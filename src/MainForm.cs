@@ -1,11 +1,9 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Collections.Generic;
-using System.IO.Compression;
 
 namespace EasyWin
 {

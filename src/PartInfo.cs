@@ -1,7 +1,3 @@
-using System.Drawing;
-using System.Windows.Forms;
-using System.IO.Compression;
-
 namespace EasyWin {
     // Thông tin ổ hiển thị trong combobox
     public class PartInfo {

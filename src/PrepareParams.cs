@@ -1,6 +1,3 @@
-using System.Windows.Forms;
-using System.IO.Compression;
-
 namespace EasyWin {
     public class PrepareParams {
         public PartInfo Source { get; set; }

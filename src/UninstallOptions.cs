@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Windows.Forms;
-using System.IO.Compression;
 
 namespace EasyWin {
     public class UninstallOptions {

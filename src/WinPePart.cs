@@ -1,7 +1,3 @@
-using System.Drawing;
-using System.Windows.Forms;
-using System.IO.Compression;
-
 namespace EasyWin {
     public class WinPePart {
         public string Volume;      // \\?\Volume{guid}\ của phân vùng

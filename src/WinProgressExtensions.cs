@@ -1,6 +1,3 @@
-using System.Windows.Forms;
-using System.IO.Compression;
-
 namespace EasyWin {
     internal static class WinProgressExtensions {
         public static void ReportProgress(this WinProgress p, int pct, object state) {
