@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EasyWin.Tests
 {
-    // Job 4 (the WinPE drive in the dual-boot menu) and job 5 (cleaning WinPE entries out of the boot menu),
+    // The WinPE drive in the dual-boot menu, and cleaning WinPE entries out of the boot menu,
     // on the stand-in boot store.
     public class BootMenuTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace EasyWin.Tests
 {
-    // Job 2 (a new WinPE drive) and job 10 (Uninstall gives it back), on the stand-ins' seeded disks.
+    // A new WinPE drive, and Uninstall giving it back, on the stand-ins' seeded disks.
     public class WinPeDriveTests
     {
         const long GB = 1024L * 1024 * 1024;

@@ -27,7 +27,7 @@ namespace EasyWin.Tests
             return root;
         }
 
-        // Job 6: the catalog (local stand-in of Microsoft's products.xml) and the editions read from the remote ESD.
+        // The catalog (local stand-in of Microsoft's products.xml) and the editions read from the remote ESD.
         [Fact]
         public void MicrosoftDownloadListsLanguagesAndEditions()
         {
